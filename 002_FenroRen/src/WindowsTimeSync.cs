@@ -25,7 +25,7 @@ namespace FenroRen
                     using (var proc = Process.Start(psi))
                     {
                         if (proc is null)
-                            return (false, "Windows Time sync could not be started.");
+                            return new { ok = false, message = "Windows Time sync could not be started." };
 
                         // The process gets 12 seconds. The outputs are read only after the wait.
                         var timedOut = !proc.WaitForExit(12000);
@@ -37,18 +37,18 @@ namespace FenroRen
                             // Kill can throw if the process exits in the meantime, so that error
                             // is ignored.
                             try { proc.Kill(); } catch { }
-                            return (false, true, "Windows Time sync timed out. Please check Internet access and Windows Time service.");
+                            return new { ok = false, timedOut = true, message = "Windows Time sync timed out. Please check Internet access and Windows Time service." };
                         }
 
                         var ok = proc.ExitCode == 0;
-                        return (ok, proc.ExitCode, output, error, ok
+                        return new { ok, exitCode = proc.ExitCode, output, error, message = ok
                             ? "Windows Time sync completed."
-                            : "Windows Time sync failed. Administrator permission or Windows Time service may be required.");
+                            : "Windows Time sync failed. Administrator permission or Windows Time service may be required." };
                     }
                 }
                 catch (Exception ex)
                 {
-                    return (false, "Windows Time sync could not be completed.", ex.Message);
+                    return new { ok = false, message = "Windows Time sync could not be completed.", error = ex.Message };
                 }
             });
         }

@@ -1,0 +1,811 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text.Json;
+using System.Threading.Tasks;
+using Microsoft.Web.WebView2.Core;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Signers;
+
+namespace FenroRen
+{
+    public sealed partial class PackageService
+    {
+        private readonly string _root;
+
+        public PackageService(string root) { _root = root; }
+
+        /// <summary>
+        /// An installed book is exactly Books/&lt;bookId&gt;.ppbook with the raw id, as OnlineService reads it.
+        /// </summary>
+        private static string BookPackagePath(string bookId) { return Path.Combine(AppPaths.Books, bookId + ".ppbook"); }
+
+        /// <summary>
+        /// A .ppbook is a zip holding manifest.json (BookManifest) and payload.zip, the book's pages with
+        /// index.html at its root, whose SHA-256 equals payloadSha256. Anything else throws InvalidDataException.
+        /// </summary>
+        private static BookManifest ReadBookPackage(string file, out byte[] payload)
+        {
+            try
+            {
+                using (ZipArchive zip = ZipFile.OpenRead(file))
+                {
+                    ZipArchiveEntry m = zip.GetEntry("manifest.json") ?? throw new InvalidDataException("The book package has no manifest.");
+                    ZipArchiveEntry p = zip.GetEntry("payload.zip") ?? throw new InvalidDataException("The book package has no payload.");
+                    BookManifest manifest;
+                    using (var r = new StreamReader(m.Open())) manifest = JsonSerializer.Deserialize<BookManifest>(r.ReadToEnd());
+                    if (manifest == null || string.IsNullOrWhiteSpace(manifest.BookId)) throw new InvalidDataException("The book package has no book id.");
+                    using (var ms = new MemoryStream()) { using (Stream s = p.Open()) s.CopyTo(ms); payload = ms.ToArray(); }
+                    if (!string.Equals(AppPaths.Sha256(payload), (manifest.PayloadSha256 ?? "").Trim(), StringComparison.OrdinalIgnoreCase))
+                        throw new InvalidDataException("The book payload does not match its manifest.");
+                    manifest.File = file;
+                    return manifest;
+                }
+            }
+            catch (InvalidDataException) { throw; }
+            catch (Exception ex) when (ex is IOException || ex is JsonException || ex is UnauthorizedAccessException) { throw new InvalidDataException("The file is not a valid book package.", ex); }
+        }
+
+        private static readonly object LicenceLock = new object();
+        private static readonly object MetaLock = new object();
+        private static readonly object ManifestCacheLock = new object();
+        private static readonly Dictionary<string, Tuple<DateTime, long, BookManifest>> ManifestCache = new Dictionary<string, Tuple<DateTime, long, BookManifest>>(StringComparer.OrdinalIgnoreCase);
+        private static readonly AsymmetricKeyParameter LicencePublicKey = Org.BouncyCastle.Security.PublicKeyFactory.CreateKey(Convert.FromBase64String(string.Concat(
+            EmbeddedPublicKeys.OnlineLicence.Split('\n').Where(l => !l.StartsWith("-----", StringComparison.Ordinal)).Select(l => l.Trim()))));
+
+        /// <summary>
+        /// Catalog metadata per book id, written by OnlineService.TrySaveBookMeta and refreshed by
+        /// ReconcileAllImportsWithCatalog (title, coverUrl, coverPath).
+        /// </summary>
+        private static string MetaFile => Path.Combine(AppPaths.AppData, "online_book_meta.json");
+
+        private static string GamesPackagePath(string bookId) { return Path.Combine(AppPaths.Games, AppPaths.SafeName(bookId) + ".ppgames"); }
+
+        private static string LicenceFile(string targetId) { return Path.Combine(AppPaths.Licences, AppPaths.SafeName(targetId) + ".json"); }
+
+        private static string RestrictionFile(string targetId) { return Path.Combine(AppPaths.RevokedLicences, AppPaths.SafeName(targetId) + ".json"); }
+
+        /// <summary>
+        /// What the library knows of one book: its manifest, filled in from online_book_meta.json.
+        /// The licence target is the entitlement id, else the book id.
+        /// </summary>
+        private sealed class BookInfo
+        {
+            public string BookId = "", Title = "", EntitlementId = "", SubjectTitle = "", SubjectId = "", BookType = "", CoverUrl = "";
+            public string TargetId => string.IsNullOrWhiteSpace(EntitlementId) ? BookId : EntitlementId;
+        }
+
+        private sealed class LicenceState
+        {
+            public bool HasLicence;
+            public string Reason = "", ExpiresAt = "";
+            public bool Active => Reason == "";
+        }
+
+        // ---- library ----
+
+        public List<object> ListBooks()
+        {
+            var list = new List<object>();
+            foreach (BookInfo b in InstalledBooks())
+            {
+                string cover = CoverFile(b.BookId);
+                list.Add(new
+                {
+                    bookId = b.BookId,
+                    title = b.Title,
+                    entitlementId = b.EntitlementId,
+                    targetId = b.TargetId,
+                    subjectTitle = b.SubjectTitle,
+                    subjectId = b.SubjectId,
+                    bookType = b.BookType,
+                    cover = cover != null ? new Uri(cover).AbsoluteUri : b.CoverUrl,
+                    hasGames = File.Exists(GamesPackagePath(b.BookId)),
+                    status = StatusFor(b)
+                });
+            }
+            return list;
+        }
+
+        /// <summary>
+        /// Returns at once; on the thread pool it reads the listed books' manifests into the cache and
+        /// extracts a cover that is still missing.
+        /// </summary>
+        public void WarmPrepareLikelyBooksBackground(List<object> books)
+        {
+            List<string> ids = (books ?? new List<object>()).Select(b => b?.GetType().GetProperty("bookId")?.GetValue(b) as string).Where(id => !string.IsNullOrWhiteSpace(id)).ToList();
+            Task.Run(() =>
+            {
+                foreach (string id in ids)
+                {
+                    try
+                    {
+                        BookManifest m = ReadManifestCached(BookPackagePath(id));
+                        if (m != null && CoverFile(id) == null) ExtractCover(BookPackagePath(id), m, id);
+                    }
+                    catch (Exception ex) { RuntimeSafety.LogException("WarmPrepareLikelyBooks:" + id, ex); }
+                }
+            });
+        }
+
+        /// <summary>
+        /// Every installed book is protected, so any installed package counts.
+        /// </summary>
+        public bool HasInstalledProtectedBooks() { return Directory.GetFiles(AppPaths.Books, "*.ppbook").Length > 0; }
+
+        public void CoverDiag(string rawJson) { RuntimeSafety.LogEvent("CoverDiag", rawJson ?? ""); }
+
+        /// <summary>
+        /// Refreshes the title and cover of installed books from the catalog's books[]; nothing is
+        /// deleted, and a meta file that cannot be read is left as it is.
+        /// </summary>
+        public void ReconcileAllImportsWithCatalog(JsonElement catalog, string baseUrl)
+        {
+            if (catalog.ValueKind != JsonValueKind.Object || !catalog.TryGetProperty("books", out JsonElement books) || books.ValueKind != JsonValueKind.Array) return;
+            lock (MetaLock)
+            {
+                Dictionary<string, Dictionary<string, string>> all = ReadMeta();
+                if (all == null) return;
+                int changed = 0;
+                foreach (JsonElement item in books.EnumerateArray())
+                {
+                    string bookId = Str(item, "bookId");
+                    if (bookId == "" || !File.Exists(BookPackagePath(bookId))) continue;
+                    if (!all.TryGetValue(bookId, out Dictionary<string, string> fields)) all[bookId] = fields = new Dictionary<string, string> { ["bookId"] = bookId };
+                    string raw = First(Str(item, "coverUrl"), Str(item, "coverPath"), Str(item, "cover"), Str(item, "imageUrl"), Str(item, "imagePath"));
+                    foreach (var kv in new[] { ("title", Str(item, "title")), ("coverUrl", ResolveUrl(baseUrl, raw)), ("coverPath", raw) })
+                    {
+                        if (kv.Item2 == "" || (fields.TryGetValue(kv.Item1, out string old) && old == kv.Item2)) continue;
+                        fields[kv.Item1] = kv.Item2;
+                        changed++;
+                    }
+                }
+                if (changed > 0) File.WriteAllText(MetaFile, JsonSerializer.Serialize(all, new JsonSerializerOptions { WriteIndented = true }));
+                RuntimeSafety.LogEvent("ReconcileAllImportsWithCatalog", "changedFields=" + changed);
+            }
+        }
+
+        // ---- import and removal ----
+
+        public object ImportBook(string file) { return InstallBook(file, false); }
+
+        /// <summary>
+        /// Installs a book OnlineService downloaded to OnlineDownloads; the temporary file is moved into place.
+        /// </summary>
+        public object ImportDownloadedBook(string file) { return InstallBook(file, true); }
+
+        private object InstallBook(string file, bool move)
+        {
+            BookManifest m;
+            try { m = ReadBookPackage(file, out _); }
+            catch (InvalidDataException ex) { return Refuse("ImportBook", file, ex.Message); }
+            string bookId = m.BookId.Trim();
+            if (AppPaths.SafeName(bookId) != bookId) return Refuse("ImportBook", file, "The book id is not valid.");
+            string dest = BookPackagePath(bookId);
+            Install(file, dest, move);
+            ExtractCover(dest, m, bookId);
+            ClearPreparedBookRuntimeSession(bookId);
+            RuntimeSafety.LogEvent("BookInstalled", "bookId=" + bookId + " downloaded=" + move);
+            return new { ok = true, bookId, title = First(m.BookTitle, bookId), entitlementId = m.EntitlementId ?? "" };
+        }
+
+        public object ImportGames(string file) { return InstallGames(file, "", false); }
+
+        /// <summary>
+        /// Installs downloaded games for bookId (the catalog's linked book), whatever the manifest names.
+        /// </summary>
+        public object ImportGamesForBook(string file, string bookId) { return InstallGames(file, bookId, true); }
+
+        private object InstallGames(string file, string bookId, bool move)
+        {
+            GameManifest m;
+            try { m = ReadGamesPackage(file); }
+            catch (InvalidDataException ex) { return Refuse("ImportGames", file, ex.Message); }
+            bookId = First(bookId, m.BookId);
+            if (bookId == "") return Refuse("ImportGames", file, "The games package has no book id.");
+            Install(file, GamesPackagePath(bookId), move);
+            RuntimeSafety.LogEvent("GamesInstalled", "bookId=" + bookId + " games=" + m.Games.Count);
+            return new { ok = true, bookId, title = First(m.BookTitle, bookId), games = m.Games.Count };
+        }
+
+        /// <summary>
+        /// A picked pack is installed under its file name, which is its packId.
+        /// </summary>
+        public object ImportVideoPack(string file)
+        {
+            string packId = Path.GetFileNameWithoutExtension(file ?? "").Trim();
+            if (!TryCountPackVideos(file, packId, out int videos)) return Refuse("ImportVideoPack", file, "The file is not a readable offline video pack.");
+            Install(file, VideoPackPath(packId), false);
+            RuntimeSafety.LogEvent("VideoPackInstalled", "packId=" + packId + " videos=" + videos);
+            return new { ok = true, packId, title = packId, videos };
+        }
+
+        /// <summary>
+        /// The pack was downloaded straight into OfflineVideos; one that cannot be read is deleted again.
+        /// </summary>
+        public object RegisterDownloadedVideoPack(string file, string packId)
+        {
+            packId = (packId ?? "").Trim();
+            if (!TryCountPackVideos(file, packId, out int videos))
+            {
+                DeleteFile(file);
+                return Refuse("RegisterDownloadedVideoPack", file, "The downloaded file is not a readable offline video pack.");
+            }
+            Install(file, VideoPackPath(packId), true);
+            RuntimeSafety.LogEvent("VideoPackInstalled", "packId=" + packId + " videos=" + videos + " downloaded=True");
+            return new { ok = true, packId, title = packId, videos };
+        }
+
+        /// <summary>
+        /// Deletes the book and what was installed for it. The licence goes too when asked, unless
+        /// another installed book still uses the same target.
+        /// </summary>
+        public object RemoveBook(string bookId, bool removeLicence)
+        {
+            bookId = (bookId ?? "").Trim();
+            if (bookId == "" || !File.Exists(BookPackagePath(bookId))) return new { ok = false, message = "The book is not installed." };
+            string targetId = Describe(bookId, ReadMeta()).TargetId;
+            DeleteBookFiles(bookId);
+            bool licenceRemoved = removeLicence && !InstalledBooks().Any(b => SameId(b.TargetId, targetId)) && DeleteLicenceRow(targetId);
+            RuntimeSafety.LogEvent("BookRemoved", "bookId=" + bookId + " licenceRemoved=" + licenceRemoved);
+            return new { ok = true, bookId, removed = true, licenceRemoved };
+        }
+
+        /// <summary>
+        /// Removes every installed book whose licence target is entitlementId.
+        /// </summary>
+        public object RemoveSubject(string entitlementId, bool removeLicence)
+        {
+            entitlementId = (entitlementId ?? "").Trim();
+            List<string> ids = entitlementId == "" ? new List<string>() : InstalledBooks().Where(b => SameId(b.TargetId, entitlementId)).Select(b => b.BookId).ToList();
+            if (ids.Count == 0) return new { ok = false, message = "No installed book belongs to this subject." };
+            foreach (string id in ids) DeleteBookFiles(id);
+            bool licenceRemoved = removeLicence && DeleteLicenceRow(entitlementId);
+            RuntimeSafety.LogEvent("SubjectRemoved", "entitlementId=" + entitlementId + " books=" + string.Join(",", ids) + " licenceRemoved=" + licenceRemoved);
+            return new { ok = true, entitlementId, removed = ids, licenceRemoved };
+        }
+
+        private void DeleteBookFiles(string bookId)
+        {
+            File.Delete(BookPackagePath(bookId));
+            DeleteFile(GamesPackagePath(bookId));
+            DeleteFile(VideoPackPath(bookId));
+            DeleteFile(CoverFile(bookId));
+            foreach (string dir in new[] { Path.Combine(AppPaths.GameRuntime, AppPaths.SafeName(bookId)), Path.Combine(AppPaths.OfflineAudio, AppPaths.SafeName(bookId)) })
+            {
+                try { if (Directory.Exists(dir)) Directory.Delete(dir, true); }
+                catch (Exception ex) { RuntimeSafety.LogException("RemoveBook:" + dir, ex); }
+            }
+            ClearPreparedBookRuntimeSession(bookId);
+        }
+
+        // ---- games ----
+
+        public object ListGamesForBook(string bookId)
+        {
+            bookId = (bookId ?? "").Trim();
+            string file = GamesPackagePath(bookId);
+            if (bookId == "" || !File.Exists(file)) return new { ok = true, bookId, games = new List<object>() };
+            GameManifest m = ReadGamesPackage(file);
+            return new { ok = true, bookId, games = m.Games.Where(g => g != null).Select(g => (object)new { id = GameId(g), gameId = GameId(g), title = First(g.Title, GameId(g)) }).ToList() };
+        }
+
+        /// <summary>
+        /// Extracts the game's folder to GameRuntime/&lt;book&gt;/&lt;game&gt; and starts its entryExe,
+        /// which is relative to that folder.
+        /// </summary>
+        public object LaunchGame(string bookId, string gameId)
+        {
+            bookId = (bookId ?? "").Trim();
+            gameId = (gameId ?? "").Trim();
+            string file = GamesPackagePath(bookId);
+            if (bookId == "" || !File.Exists(file)) return new { ok = false, message = "No games are installed for this book." };
+            GameItem game = ReadGamesPackage(file).Games.FirstOrDefault(g => g != null && (SameId(g.Id, gameId) || SameId(g.GameId, gameId)));
+            if (game == null) return new { ok = false, message = "The game was not found." };
+            string dest = Path.GetFullPath(Path.Combine(AppPaths.GameRuntime, AppPaths.SafeName(bookId), AppPaths.SafeName(gameId))) + Path.DirectorySeparatorChar;
+            ExtractFolder(file, (game.Folder ?? "").Replace('\\', '/').Trim('/'), dest);
+            string exe = Path.GetFullPath(Path.Combine(dest, (game.EntryExe ?? "").Replace('\\', '/').TrimStart('/')));
+            if (string.IsNullOrWhiteSpace(game.EntryExe) || !exe.StartsWith(dest, StringComparison.OrdinalIgnoreCase) || !File.Exists(exe)) return new { ok = false, message = "The game's program was not found." };
+            Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(exe) });
+            RuntimeSafety.LogEvent("GameLaunched", "bookId=" + bookId + " gameId=" + gameId);
+            return new { ok = true, launched = true, gameId };
+        }
+
+        /// <summary>
+        /// Files already extracted with the same size and time are kept, so a game still running
+        /// from an earlier launch does not block the next one.
+        /// </summary>
+        private static void ExtractFolder(string file, string folder, string dest)
+        {
+            string prefix = folder == "" ? "" : folder + "/";
+            using (ZipArchive zip = ZipFile.OpenRead(file))
+            {
+                foreach (ZipArchiveEntry e in zip.Entries)
+                {
+                    string name = e.FullName.Replace('\\', '/');
+                    if (e.Name == "" || !name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) continue;
+                    string target = Path.GetFullPath(Path.Combine(dest, name.Substring(prefix.Length)));
+                    if (!target.StartsWith(dest, StringComparison.OrdinalIgnoreCase)) continue;
+                    var info = new FileInfo(target);
+                    if (info.Exists && info.Length == e.Length && info.LastWriteTime == e.LastWriteTime.DateTime) continue;
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    e.ExtractToFile(target, true);
+                }
+            }
+        }
+
+        // ---- licences ----
+
+        /// <summary>
+        /// Local and fast: top-level active and reason ("" when active, else notActivated, expired,
+        /// revoked, serverMissing, wrongDevice or invalid).
+        /// </summary>
+        public object Status(string bookId) { return StatusFor(Describe((bookId ?? "").Trim(), ReadMeta())); }
+
+        private static object StatusFor(BookInfo b)
+        {
+            LicenceState st = ReadLicenceState(b.TargetId);
+            return new { bookId = b.BookId, targetId = b.TargetId, active = st.Active, reason = st.Reason, expiresAt = st.ExpiresAt };
+        }
+
+        public List<ActivationVerificationTarget> ActivationVerificationTargets()
+        {
+            var list = new List<ActivationVerificationTarget>();
+            foreach (IGrouping<string, BookInfo> g in InstalledBooks().GroupBy(b => b.TargetId, StringComparer.OrdinalIgnoreCase))
+            {
+                LicenceState st = ReadLicenceState(g.Key);
+                list.Add(new ActivationVerificationTarget { TargetId = g.Key, BookId = g.First().BookId, Title = g.First().Title, HasLicence = st.HasLicence, Active = st.Active, Reason = st.Reason, ExpiresAt = st.ExpiresAt });
+            }
+            return list;
+        }
+
+        public (string TargetId, string SourceBookId) LicenceTargetForBook(string bookId)
+        {
+            bookId = (bookId ?? "").Trim();
+            return (bookId == "" ? "" : Describe(bookId, ReadMeta()).TargetId, bookId);
+        }
+
+        public HashSet<string> InstalledLicenceTargetIds()
+        {
+            return new HashSet<string>(InstalledBooks().Select(b => b.TargetId), StringComparer.OrdinalIgnoreCase);
+        }
+
+        public object SaveOnlineLicenceForBook(string bookId, string licenceCode, DateTimeOffset? expiresAt)
+        {
+            (string targetId, string sourceBookId) = LicenceTargetForBook(bookId);
+            return SaveResult(StoreLicence(targetId, sourceBookId, Describe(sourceBookId, ReadMeta()).Title, licenceCode, expiresAt, "online", ""));
+        }
+
+        public object SaveSchoolCodeLicenceForEntitlement(string entitlementId, string title, string licenceCode, DateTimeOffset? expiresAt, string schoolCode)
+        {
+            entitlementId = (entitlementId ?? "").Trim();
+            string bookId = InstalledBooks().Where(b => SameId(b.TargetId, entitlementId)).Select(b => b.BookId).FirstOrDefault() ?? entitlementId;
+            return SaveResult(StoreLicence(entitlementId, bookId, First(title, entitlementId), licenceCode, expiresAt, "schoolCode", schoolCode));
+        }
+
+        private static object SaveResult((bool Ok, string Reason, string ExpiresAt) r)
+        {
+            return new { ok = r.Ok, active = r.Ok, reason = r.Reason, expiresAt = r.ExpiresAt };
+        }
+
+        /// <summary>
+        /// A server answer with an expiry at or before the server's time restricts the target as
+        /// expired; otherwise a code that verifies replaces the stored licence. True when anything changed.
+        /// </summary>
+        public bool SyncLicenceFromServer(ActivationVerificationTarget t, string licenceCode, DateTimeOffset? expiresAt, DateTimeOffset serverUtc, out string syncedExpiresAt)
+        {
+            syncedExpiresAt = t?.ExpiresAt ?? "";
+            string targetId = (t?.TargetId ?? "").Trim();
+            if (targetId == "") return false;
+            if (expiresAt.HasValue && expiresAt.Value <= serverUtc)
+            {
+                syncedExpiresAt = expiresAt.Value.ToString("o");
+                return Restrict(targetId, "expired", syncedExpiresAt);
+            }
+            if (string.IsNullOrWhiteSpace(licenceCode)) return false;
+            LicenceState before = ReadLicenceState(targetId);
+            (bool ok, _, string expiry) = StoreLicence(targetId, t.BookId, t.Title, licenceCode, expiresAt, "online", "");
+            if (!ok) return false;
+            syncedExpiresAt = expiry;
+            return !before.Active || before.ExpiresAt != expiry;
+        }
+
+        public bool RemoveLicenceForTarget(ActivationVerificationTarget t, string reason)
+        {
+            string targetId = (t?.TargetId ?? "").Trim();
+            return targetId != "" && Restrict(targetId, First(reason, "revoked"), "");
+        }
+
+        public bool ApplyServerRestrictionForTarget(string targetId, string bookId, string state)
+        {
+            string id = First(targetId, LicenceTargetForBook(bookId).TargetId);
+            return id != "" && Restrict(id, First(state, "revoked"), "");
+        }
+
+        /// <summary>
+        /// Deletes licence rows whose target is no longer installed; returns how many.
+        /// </summary>
+        public int PruneLicenceCacheForUninstalledTargets()
+        {
+            var installed = new HashSet<string>(InstalledBooks().Select(b => AppPaths.SafeName(b.TargetId) + ".json"), StringComparer.OrdinalIgnoreCase);
+            int pruned = 0;
+            lock (LicenceLock)
+            {
+                foreach (string file in Directory.GetFiles(AppPaths.Licences, "*.json"))
+                    if (!installed.Contains(Path.GetFileName(file)) && DeleteFile(file)) pruned++;
+            }
+            if (pruned > 0) RuntimeSafety.LogEvent("LicenceCachePruned", "count=" + pruned);
+            return pruned;
+        }
+
+        /// <summary>
+        /// Deletes only rows that can never be used: unprotected, unreadable, another device's, or
+        /// whose code does not verify. Expired rows are kept so Status can say so.
+        /// </summary>
+        public void DeleteUnsafeLocalLicenceCache(string source)
+        {
+            int deleted = 0;
+            lock (LicenceLock)
+            {
+                foreach (string file in Directory.GetFiles(AppPaths.Licences, "*.json"))
+                    if (!IsUsableLicenceRow(file) && DeleteFile(file)) deleted++;
+            }
+            RuntimeSafety.LogEvent("DeleteUnsafeLocalLicenceCache", "source=" + source + " deleted=" + deleted);
+        }
+
+        private static bool IsUsableLicenceRow(string file)
+        {
+            try
+            {
+                if (!DeviceSecurity.IsProtectedLicenceFile(file)) return false;
+                using (JsonDocument doc = JsonDocument.Parse(DeviceSecurity.ReadLicenceJson(file)))
+                {
+                    string targetId = Str(doc.RootElement, "targetId");
+                    return targetId != "" && string.Equals(AppPaths.SafeName(targetId) + ".json", Path.GetFileName(file), StringComparison.OrdinalIgnoreCase)
+                        && VerifyLicenceCode(Str(doc.RootElement, "licenceCode"), targetId, out _) == "";
+                }
+            }
+            catch (Exception) { return false; }
+        }
+
+        /// <summary>
+        /// A restriction marker wins; then the stored row, which counts only while its code verifies
+        /// for this device and target and neither its signed nor its stored expiry has passed by TrustedTime.
+        /// </summary>
+        private static LicenceState ReadLicenceState(string targetId)
+        {
+            var st = new LicenceState { Reason = "notActivated" };
+            if (string.IsNullOrWhiteSpace(targetId)) return st;
+            lock (LicenceLock)
+            {
+                string row = LicenceFile(targetId);
+                st.HasLicence = File.Exists(row);
+                if (TryReadRestriction(targetId, out string restricted, out string restrictedExpiry))
+                {
+                    st.Reason = restricted;
+                    st.ExpiresAt = restrictedExpiry;
+                    return st;
+                }
+                if (!st.HasLicence) return st;
+                string code, stored;
+                try
+                {
+                    using (JsonDocument doc = JsonDocument.Parse(DeviceSecurity.ReadLicenceJson(row)))
+                    {
+                        code = Str(doc.RootElement, "licenceCode");
+                        stored = Str(doc.RootElement, "expiresAt");
+                    }
+                }
+                catch (System.Security.SecurityException) { st.Reason = "wrongDevice"; return st; }
+                catch (Exception ex) { RuntimeSafety.LogException("ReadLicence:" + targetId, ex); st.Reason = "invalid"; return st; }
+                st.Reason = VerifyLicenceCode(code, targetId, out DateTimeOffset expiry);
+                if (st.Reason != "") return st;
+                if (DateTimeOffset.TryParse(stored, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out DateTimeOffset s) && s < expiry) expiry = s;
+                st.ExpiresAt = expiry.ToString("o");
+                if (expiry <= TrustedTime.UtcNow) st.Reason = "expired";
+                return st;
+            }
+        }
+
+        /// <summary>
+        /// Saves a licence only when its code verifies and is not expired; a refused code saves
+        /// nothing. A given expiresAt may only shorten the signed expiry. Clears any restriction.
+        /// </summary>
+        private static (bool Ok, string Reason, string ExpiresAt) StoreLicence(string targetId, string bookId, string title, string code, DateTimeOffset? expiresAt, string source, string schoolCode)
+        {
+            targetId = (targetId ?? "").Trim();
+            DateTimeOffset expiry = DateTimeOffset.MinValue;
+            string reason = targetId == "" ? "invalid" : VerifyLicenceCode(code, targetId, out expiry);
+            if (reason == "" && expiresAt.HasValue && expiresAt.Value < expiry) expiry = expiresAt.Value;
+            if (reason == "" && expiry <= TrustedTime.UtcNow) reason = "expired";
+            if (reason == "")
+            {
+                string json = JsonSerializer.Serialize(new { targetId, bookId = bookId ?? "", title = title ?? "", licenceCode = code.Trim(), expiresAt = expiry.ToString("o"), source, schoolCode = schoolCode ?? "", deviceId = DeviceSecurity.DeviceId, savedAt = DateTimeOffset.UtcNow.ToString("o") });
+                lock (LicenceLock)
+                {
+                    try
+                    {
+                        DeviceSecurity.WriteLicenceJson(LicenceFile(targetId), json);
+                        DeleteFile(RestrictionFile(targetId));
+                    }
+                    catch (System.Security.SecurityException) { reason = "wrongDevice"; }
+                    catch (Exception ex) { RuntimeSafety.LogException("StoreLicence:" + targetId, ex); reason = "invalid"; }
+                }
+            }
+            RuntimeSafety.LogEvent(reason == "" ? "LicenceSaved" : "LicenceRefused", "targetId=" + targetId + " source=" + source + " reason=" + reason);
+            return reason == "" ? (true, "", expiry.ToString("o")) : (false, reason, "");
+        }
+
+        /// <summary>
+        /// A licence code is base64url(UTF-8 JSON {"deviceId","targetId","expiresAt"}) + "." +
+        /// base64url(Ed25519 signature over those bytes by EmbeddedPublicKeys.OnlineLicence). Returns ""
+        /// when it is signed and for this device and target (the caller checks expiry), else
+        /// "wrongDevice" or "invalid".
+        /// </summary>
+        private static string VerifyLicenceCode(string code, string targetId, out DateTimeOffset expiresAt)
+        {
+            expiresAt = DateTimeOffset.MinValue;
+            try
+            {
+                string[] parts = (code ?? "").Trim().Split('.');
+                if (parts.Length != 2) return "invalid";
+                byte[] payload = Base64UrlDecode(parts[0]), signature = Base64UrlDecode(parts[1]);
+                var signer = new Ed25519Signer();
+                signer.Init(false, LicencePublicKey);
+                signer.BlockUpdate(payload, 0, payload.Length);
+                if (!signer.VerifySignature(signature)) return "invalid";
+                using (JsonDocument doc = JsonDocument.Parse(payload))
+                {
+                    JsonElement root = doc.RootElement;
+                    if (!DateTimeOffset.TryParse(Str(root, "expiresAt"), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out expiresAt)) return "invalid";
+                    if (!string.Equals(Str(root, "deviceId"), DeviceSecurity.DeviceId, StringComparison.Ordinal)) return "wrongDevice";
+                    return SameId(Str(root, "targetId"), targetId) ? "" : "invalid";
+                }
+            }
+            catch (Exception ex) when (ex is FormatException || ex is JsonException || ex is ArgumentException) { return "invalid"; }
+        }
+
+        private static byte[] Base64UrlDecode(string s)
+        {
+            s = s.Replace('-', '+').Replace('_', '/');
+            return Convert.FromBase64String(s + new string('=', (4 - s.Length % 4) % 4));
+        }
+
+        /// <summary>
+        /// Deletes the stored licence and persists the reason, so Status keeps reporting it until a
+        /// later licence is accepted. True when anything changed.
+        /// </summary>
+        private static bool Restrict(string targetId, string reason, string expiresAt)
+        {
+            bool changed;
+            lock (LicenceLock)
+            {
+                changed = DeleteFile(LicenceFile(targetId));
+                if (!TryReadRestriction(targetId, out string old, out _) || old != reason)
+                {
+                    File.WriteAllText(RestrictionFile(targetId), JsonSerializer.Serialize(new { targetId, reason, expiresAt = expiresAt ?? "", at = TrustedTime.UtcNow.ToString("o") }));
+                    changed = true;
+                }
+            }
+            RuntimeSafety.LogEvent("LicenceRestricted", "targetId=" + targetId + " reason=" + reason + " changed=" + changed);
+            return changed;
+        }
+
+        private static bool TryReadRestriction(string targetId, out string reason, out string expiresAt)
+        {
+            reason = expiresAt = "";
+            try
+            {
+                string file = RestrictionFile(targetId);
+                if (!File.Exists(file)) return false;
+                using (JsonDocument doc = JsonDocument.Parse(File.ReadAllText(file)))
+                {
+                    reason = First(Str(doc.RootElement, "reason"), "revoked");
+                    expiresAt = Str(doc.RootElement, "expiresAt");
+                }
+            }
+            catch (Exception ex) when (ex is IOException || ex is JsonException) { reason = "revoked"; }
+            return true;
+        }
+
+        private static bool DeleteLicenceRow(string targetId)
+        {
+            if (string.IsNullOrWhiteSpace(targetId)) return false;
+            lock (LicenceLock) return DeleteFile(LicenceFile(targetId));
+        }
+
+        // ---- shared helpers ----
+
+        private static List<BookInfo> InstalledBooks()
+        {
+            Dictionary<string, Dictionary<string, string>> meta = ReadMeta();
+            return Directory.GetFiles(AppPaths.Books, "*.ppbook").Select(f => Describe(Path.GetFileNameWithoutExtension(f), meta)).ToList();
+        }
+
+        /// <summary>
+        /// The manifest's own fields come first; the catalog's title and cover, when present, win.
+        /// </summary>
+        private static BookInfo Describe(string bookId, Dictionary<string, Dictionary<string, string>> meta)
+        {
+            BookManifest m = (bookId == "" || AppPaths.SafeName(bookId) != bookId ? null : ReadManifestCached(BookPackagePath(bookId))) ?? new BookManifest();
+            Dictionary<string, string> x = null;
+            if (meta == null || !meta.TryGetValue(bookId, out x) || x == null) x = new Dictionary<string, string>();
+            string Meta(string key) { return x.TryGetValue(key, out string v) ? v : ""; }
+            return new BookInfo
+            {
+                BookId = bookId,
+                Title = First(Meta("title"), m.BookTitle, bookId),
+                EntitlementId = First(m.EntitlementId, Meta("entitlementId")),
+                SubjectTitle = First(m.SubjectTitle, Meta("subjectTitle")),
+                SubjectId = First(m.SubjectId, Meta("subjectId")),
+                BookType = First(m.BookType, Meta("bookType")),
+                CoverUrl = First(Meta("coverUrl"), First(new[] { m.CoverUrl, m.CoverPath, m.Cover, m.ImageUrl, m.ImagePath }.Where(IsHttp).ToArray()))
+            };
+        }
+
+        /// <summary>
+        /// Null when the meta file exists but cannot be read, so nobody overwrites it.
+        /// </summary>
+        private static Dictionary<string, Dictionary<string, string>> ReadMeta()
+        {
+            var all = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
+            try
+            {
+                if (!File.Exists(MetaFile)) return all;
+                using (JsonDocument doc = JsonDocument.Parse(File.ReadAllText(MetaFile)))
+                {
+                    foreach (JsonProperty book in doc.RootElement.EnumerateObject())
+                    {
+                        if (book.Value.ValueKind != JsonValueKind.Object) continue;
+                        var fields = new Dictionary<string, string>();
+                        foreach (JsonProperty f in book.Value.EnumerateObject()) if (f.Value.ValueKind == JsonValueKind.String) fields[f.Name] = f.Value.GetString();
+                        all[book.Name] = fields;
+                    }
+                }
+                return all;
+            }
+            catch (Exception ex) { RuntimeSafety.LogException("ReadBookMeta", ex); return null; }
+        }
+
+        /// <summary>
+        /// Reads only manifest.json of a package (the payload hash is checked when the book is
+        /// installed and opened), cached until the file changes. Null when unreadable.
+        /// </summary>
+        private static BookManifest ReadManifestCached(string file)
+        {
+            var info = new FileInfo(file);
+            if (!info.Exists) return null;
+            lock (ManifestCacheLock)
+            {
+                if (ManifestCache.TryGetValue(file, out Tuple<DateTime, long, BookManifest> hit) && hit.Item1 == info.LastWriteTimeUtc && hit.Item2 == info.Length) return hit.Item3;
+            }
+            BookManifest m = null;
+            try
+            {
+                using (ZipArchive zip = ZipFile.OpenRead(file))
+                {
+                    ZipArchiveEntry e = zip.GetEntry("manifest.json");
+                    if (e != null) using (var r = new StreamReader(e.Open())) m = JsonSerializer.Deserialize<BookManifest>(r.ReadToEnd());
+                }
+            }
+            catch (Exception ex) { RuntimeSafety.LogException("ReadManifest:" + file, ex); }
+            if (m == null) return null;
+            m.File = file;
+            lock (ManifestCacheLock) ManifestCache[file] = Tuple.Create(info.LastWriteTimeUtc, info.Length, m);
+            return m;
+        }
+
+        private static GameManifest ReadGamesPackage(string file)
+        {
+            try
+            {
+                using (ZipArchive zip = ZipFile.OpenRead(file))
+                {
+                    ZipArchiveEntry e = zip.GetEntry("manifest.json") ?? throw new InvalidDataException("The games package has no manifest.");
+                    GameManifest m;
+                    using (var r = new StreamReader(e.Open())) m = JsonSerializer.Deserialize<GameManifest>(r.ReadToEnd());
+                    if (m == null) throw new InvalidDataException("The games package has no manifest.");
+                    m.Games = m.Games ?? new List<GameItem>();
+                    return m;
+                }
+            }
+            catch (InvalidDataException) { throw; }
+            catch (Exception ex) when (ex is IOException || ex is JsonException || ex is UnauthorizedAccessException) { throw new InvalidDataException("The file is not a valid games package.", ex); }
+        }
+
+        private static bool TryCountPackVideos(string file, string packId, out int count)
+        {
+            count = 0;
+            return packId != "" && ProtectedVideoPack2Reader.IsPpVideoPack2(file) && ProtectedVideoPack2Reader.TryCountVideos(file, packId, () => "", out count);
+        }
+
+        /// <summary>
+        /// The cover named by the manifest is copied from the package (or its payload) to
+        /// Covers/&lt;book&gt;&lt;ext&gt;; a URL cover is left as a URL.
+        /// </summary>
+        private static void ExtractCover(string file, BookManifest m, string bookId)
+        {
+            string name = First(new[] { m.CoverPath, m.Cover, m.ImagePath, m.CoverUrl, m.ImageUrl }.Where(c => !string.IsNullOrWhiteSpace(c) && !IsHttp(c)).ToArray()).Replace('\\', '/').TrimStart('/');
+            if (name == "") return;
+            try
+            {
+                using (ZipArchive zip = ZipFile.OpenRead(file))
+                {
+                    ZipArchiveEntry cover = zip.GetEntry(name);
+                    if (cover != null) { SaveCover(bookId, name, cover); return; }
+                    ZipArchiveEntry payload = zip.GetEntry("payload.zip");
+                    if (payload == null) return;
+                    using (var ms = new MemoryStream())
+                    {
+                        using (Stream s = payload.Open()) s.CopyTo(ms);
+                        using (var inner = new ZipArchive(ms, ZipArchiveMode.Read))
+                        {
+                            cover = inner.GetEntry(name);
+                            if (cover != null) SaveCover(bookId, name, cover);
+                        }
+                    }
+                }
+            }
+            catch (Exception ex) { RuntimeSafety.LogException("ExtractCover:" + bookId, ex); }
+        }
+
+        private static void SaveCover(string bookId, string name, ZipArchiveEntry entry)
+        {
+            DeleteFile(CoverFile(bookId));
+            entry.ExtractToFile(Path.Combine(AppPaths.Covers, AppPaths.SafeName(bookId) + Path.GetExtension(name)), true);
+        }
+
+        private static string CoverFile(string bookId)
+        {
+            string safe = AppPaths.SafeName(bookId);
+            return Directory.GetFiles(AppPaths.Covers).FirstOrDefault(f => string.Equals(Path.GetFileNameWithoutExtension(f), safe, StringComparison.OrdinalIgnoreCase));
+        }
+
+        private static void Install(string file, string dest, bool move)
+        {
+            if (string.Equals(Path.GetFullPath(file), Path.GetFullPath(dest), StringComparison.OrdinalIgnoreCase)) return;
+            if (move) Compat.MoveFileOverwrite(file, dest);
+            else File.Copy(file, dest, true);
+        }
+
+        private static object Refuse(string what, string file, string message)
+        {
+            RuntimeSafety.LogEvent(what + "Refused", file + " | " + message);
+            return new { ok = false, message };
+        }
+
+        private static bool DeleteFile(string file)
+        {
+            if (string.IsNullOrEmpty(file) || !File.Exists(file)) return false;
+            File.Delete(file);
+            return true;
+        }
+
+        private static string GameId(GameItem g) { return First(g.GameId, g.Id); }
+
+        private static bool SameId(string a, string b) { return !string.IsNullOrWhiteSpace(a) && string.Equals(a.Trim(), (b ?? "").Trim(), StringComparison.OrdinalIgnoreCase); }
+
+        private static bool IsHttp(string s) { return s != null && (s.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || s.StartsWith("https://", StringComparison.OrdinalIgnoreCase)); }
+
+        private static string ResolveUrl(string baseUrl, string raw)
+        {
+            if (raw == "" || IsHttp(raw) || string.IsNullOrWhiteSpace(baseUrl)) return raw;
+            return baseUrl.Trim().TrimEnd('/') + "/" + raw.TrimStart('/');
+        }
+
+        private static string First(params string[] values)
+        {
+            foreach (string v in values) if (!string.IsNullOrWhiteSpace(v)) return v.Trim();
+            return "";
+        }
+
+        private static string Str(JsonElement e, string name)
+        {
+            return e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out JsonElement v) && v.ValueKind == JsonValueKind.String ? (v.GetString() ?? "").Trim() : "";
+        }
+    }
+}
