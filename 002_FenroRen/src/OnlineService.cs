@@ -613,6 +613,7 @@ namespace FenroRen
                     if (!string.Equals(actualSha, expectedSha, StringComparison.OrdinalIgnoreCase))
                     {
                         UpdateLog("UPDATE_SHA256_MISMATCH", "expected=" + expectedSha, "actual=" + actualSha);
+                        TryDelete(file);
                         return new { ok = false, error = "Update file verification failed." };
                     }
                 }
