@@ -112,7 +112,10 @@ namespace FenroRen.Tests
             string entitlement = PackageFiles.NewId("subject");
             string id = InstallBook(entitlement);
             ActivationVerificationTarget target = _packages.ActivationVerificationTargets().Single(t => t.TargetId == entitlement);
-            _packages.RemoveLicenceForTarget(target, "serverMissing");
+            Assert.False(_packages.RemoveLicenceForTarget(target, "serverMissing"));
+            Assert.Equal("notActivated", Status(id).GetProperty("reason").GetString());
+            File.WriteAllText(Path.Combine(AppPaths.Licences, entitlement + ".json"), "{}");
+            Assert.True(_packages.RemoveLicenceForTarget(target, "serverMissing"));
             Assert.Equal("serverMissing", Status(id).GetProperty("reason").GetString());
             Assert.Equal("serverMissing", _packages.ActivationVerificationTargets().Single(t => t.TargetId == entitlement).Reason);
         }
