@@ -1221,14 +1221,14 @@ namespace FenroRen
         /// </summary>
         public object OfflineVideoStatusForOnlineBook(JsonElement item)
         {
-            string bookId = JsonText(item, "bookId");
+            string bookId = Str(item, "bookId");
             string packId = "", packPath = "";
             foreach (string name in new[] { "offlineVideoPack", "videoPack", "videosPack", "offlineVideosPack" })
             {
                 if (item.ValueKind == JsonValueKind.Object && item.TryGetProperty(name, out JsonElement pack) && pack.ValueKind == JsonValueKind.Object)
                 {
-                    packId = JsonText(pack, "packId");
-                    packPath = JsonText(pack, "path");
+                    packId = Str(pack, "packId");
+                    packPath = Str(pack, "path");
                     break;
                 }
             }
@@ -1238,11 +1238,6 @@ namespace FenroRen
             int count = 0;
             bool downloaded = File.Exists(file) && ProtectedVideoPack2Reader.TryCountVideos(file, packId, () => "", out count);
             return new { ok = true, packId, downloaded, videoCount = count };
-        }
-
-        private static string JsonText(JsonElement e, string name)
-        {
-            return e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out JsonElement v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
         }
 
         /// <summary>
