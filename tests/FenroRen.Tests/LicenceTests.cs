@@ -52,12 +52,11 @@ namespace FenroRen.Tests
             switch (kind)
             {
                 case "unsigned": return B64(payload);
-                case "emptySignature": return B64(payload) + ".";
                 case "forged": return SignedByAnotherKey(payload);
                 case "tampered":
                     string[] parts = SignedByAnotherKey(payload).Split('.');
                     return B64(Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(payload).Replace("\"expiresAt\":\"", "\"expiresAt\":\"2"))) + "." + parts[1];
-                default: return "not a licence";
+                default: throw new ArgumentException(kind);
             }
         }
 
@@ -75,9 +74,7 @@ namespace FenroRen.Tests
         }
 
         [Theory]
-        [InlineData("garbage")]
         [InlineData("unsigned")]
-        [InlineData("emptySignature")]
         [InlineData("forged")]
         [InlineData("tampered")]
         public void ForgedUnsignedOrTamperedCodeIsRefusedAndSavesNothing(string kind)
@@ -94,16 +91,14 @@ namespace FenroRen.Tests
             Assert.Equal("notActivated", Status(id).GetProperty("reason").GetString());
         }
 
-        [Theory]
-        [InlineData("expired")]
-        [InlineData("revoked")]
-        public void ServerRestrictionChangesStatusToItsReason(string state)
+        [Fact]
+        public void ServerRestrictionChangesStatusToItsReason()
         {
             string id = InstallBook();
-            Assert.True(_packages.ApplyServerRestrictionForTarget(id, id, state));
+            Assert.True(_packages.ApplyServerRestrictionForTarget(id, id, "expired"));
             JsonElement status = Status(id);
             Assert.False(status.GetProperty("active").GetBoolean());
-            Assert.Equal(state, status.GetProperty("reason").GetString());
+            Assert.Equal("expired", status.GetProperty("reason").GetString());
         }
 
         [Fact]

@@ -20,20 +20,9 @@ namespace FenroRen.Tests
     /// </summary>
     public class MediaTests
     {
-        private static string TempDir()
-        {
-            string d = Path.Combine(Path.GetTempPath(), "fenroren-media-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(d);
-            return d;
-        }
-
-        private static string NewId() { return "media-" + Guid.NewGuid().ToString("N").Substring(0, 10); }
-
-        private static JsonElement Json(object o) { return JsonDocument.Parse(JsonSerializer.Serialize(o)).RootElement; }
-
         private static string InstallBook(string bookId, Dictionary<string, string> pages)
         {
-            string file = PackageFiles.MakeBook(TempDir(), bookId, "Book " + bookId, bookId, pages);
+            string file = PackageFiles.MakeBook(PackageFiles.TempDir(), bookId, "Book " + bookId, bookId, pages);
             string installed = Path.Combine(AppPaths.Books, bookId + ".ppbook");
             File.Copy(file, installed, true);
             return installed;
@@ -47,9 +36,9 @@ namespace FenroRen.Tests
         [Fact]
         public async Task InstalledBookExtractsToFolderWithIndexHtmlAndTamperedPayloadIsRefused()
         {
-            string id = NewId();
+            string id = PackageFiles.NewId("media");
             string installed = InstallBook(id, new Dictionary<string, string> { ["index.html"] = "<html><body>Page one</body></html>", ["data/words.json"] = "{\"a\":1}" });
-            var svc = new PackageService(TempDir());
+            var svc = new PackageService(PackageFiles.TempDir());
 
             string folder = svc.ExtractBook(id);
             Assert.False(svc.IsVirtualBookRuntime(folder));
@@ -57,7 +46,7 @@ namespace FenroRen.Tests
             Assert.Contains("Page one", File.ReadAllText(Path.Combine(folder, "index.html")));
 
             // The book page's XHR for a file in its folder is answered; anything else passes through.
-            CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, TempDir(), null);
+            CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, PackageFiles.TempDir(), null);
             string json = new Uri(Path.Combine(folder, "data", "words.json")).AbsoluteUri;
             CoreWebView2WebResourceResponse xhr = svc.CreateInteractiveWebResourceResponse(env, folder, json, CoreWebView2WebResourceContext.XmlHttpRequest);
             Assert.Equal(200, xhr.StatusCode);
@@ -66,7 +55,7 @@ namespace FenroRen.Tests
             Assert.Null(svc.CreateInteractiveWebResourceResponse(env, folder, "https://example.com/x.json", CoreWebView2WebResourceContext.XmlHttpRequest));
 
             // Pages without audio scan to an empty list.
-            Assert.Equal(0, Json(svc.AudioScan(id)).GetProperty("count").GetInt32());
+            Assert.Equal(0, PackageFiles.Json(svc.AudioScan(id)).GetProperty("count").GetInt32());
 
             svc.CleanupBookRuntimeFolderBackground(folder);
             for (int i = 0; i < 50 && Directory.Exists(folder); i++) await Task.Delay(100);
@@ -91,15 +80,15 @@ namespace FenroRen.Tests
             string server = "http://127.0.0.1:" + port + "/";
             string track = server + "audio/track%201.mp3?v=2", chime = server + "chime.ogg";
 
-            string id = NewId();
+            string id = PackageFiles.NewId("media");
             InstallBook(id, new Dictionary<string, string>
             {
                 ["index.html"] = "<html><body><audio src=\"" + track + "\"></audio><a href=\"" + server + "next.html\">next</a></body></html>",
                 ["js/app.js"] = "var sounds = ['" + chime + "', '" + track + "'];"
             });
-            var svc = new PackageService(TempDir());
+            var svc = new PackageService(PackageFiles.TempDir());
 
-            JsonElement scan = Json(svc.AudioScan(id));
+            JsonElement scan = PackageFiles.Json(svc.AudioScan(id));
             Assert.True(scan.GetProperty("scanned").GetBoolean());
             Assert.Equal(2, scan.GetProperty("count").GetInt32());
             Assert.Equal(new[] { chime, track }.OrderBy(x => x), scan.GetProperty("items").EnumerateArray().Select(i => i.GetProperty("originalUrl").GetString()).OrderBy(x => x));
@@ -127,7 +116,7 @@ namespace FenroRen.Tests
                 {
                     Task<object> download = svc.AudioDownloadAsync(id, p => progress.Add(p));
                     Assert.Same(download, await Task.WhenAny(download, Task.Delay(30000)));
-                    result = Json(await download);
+                    result = PackageFiles.Json(await download);
                 }
                 finally { listener.Stop(); }
             }
@@ -135,11 +124,11 @@ namespace FenroRen.Tests
             Assert.Equal(2, result.GetProperty("downloaded").GetInt32());
             Assert.Equal(0, result.GetProperty("failed").GetInt32());
             Assert.Equal(2, progress.Count);
-            Assert.Equal(100, Json(progress[1]).GetProperty("percent").GetDouble());
+            Assert.Equal(100, PackageFiles.Json(progress[1]).GetProperty("percent").GetDouble());
             string folder = Path.Combine(AppPaths.OfflineAudio, id);
             Assert.Equal(mp3, File.ReadAllBytes(Path.Combine(folder, "track 1.mp3")));
             Assert.Equal(ogg, File.ReadAllBytes(Path.Combine(folder, "chime.ogg")));
-            JsonElement status = Json(svc.AudioStatus(id));
+            JsonElement status = PackageFiles.Json(svc.AudioStatus(id));
             Assert.Equal(2, status.GetProperty("downloaded").GetInt32());
             Assert.Contains("\"downloaded\": true", File.ReadAllText(Path.Combine(folder, "audio_manifest.json")));
         }
@@ -147,7 +136,7 @@ namespace FenroRen.Tests
         [Fact]
         public async Task AudioMapMatchesOriginalUrlAndServesTheLocalFile()
         {
-            string id = NewId();
+            string id = PackageFiles.NewId("media");
             string folder = AppPaths.Ensure(Path.Combine(AppPaths.OfflineAudio, id));
             byte[] bytes = Encoding.ASCII.GetBytes("0123456789abcdef");
             File.WriteAllBytes(Path.Combine(folder, "a.mp3"), bytes);
@@ -155,7 +144,7 @@ namespace FenroRen.Tests
             manifest.Items.Add(new AudioItem { OriginalUrl = "https://cdn.example.com/a.mp3", ResolvedUrl = "https://cdn2.example.com/a.mp3", FileName = "a.mp3", Downloaded = true });
             manifest.Items.Add(new AudioItem { OriginalUrl = "https://cdn.example.com/b.mp3", ResolvedUrl = "https://cdn.example.com/b.mp3", FileName = "b.mp3", Downloaded = false });
             File.WriteAllText(Path.Combine(folder, "audio_manifest.json"), JsonSerializer.Serialize(manifest));
-            var svc = new PackageService(TempDir());
+            var svc = new PackageService(PackageFiles.TempDir());
 
             PackageService.OfflineMediaMaps maps = svc.BuildOfflineAudioOnlyMaps(id);
             string local = "https://cymezo-offline-audio.local/" + id + "/a.mp3";
@@ -164,9 +153,9 @@ namespace FenroRen.Tests
             Assert.Equal(local, svc.MatchOfflineAudioUrl(maps, "https://cdn.example.com/a.mp3"));
             Assert.Equal(local, svc.MatchOfflineAudioUrl(maps, "https://cdn2.example.com/a.mp3"));
             Assert.Equal("", svc.MatchOfflineAudioUrl(maps, "https://cdn.example.com/b.mp3"));
-            Assert.Empty(svc.BuildOfflineAudioOnlyMaps(NewId()).AudioMap);
+            Assert.Empty(svc.BuildOfflineAudioOnlyMaps(PackageFiles.NewId("media")).AudioMap);
 
-            CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, TempDir(), null);
+            CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, PackageFiles.TempDir(), null);
             CoreWebView2WebResourceResponse full = svc.CreateOfflineMediaWebResourceResponse(env, maps, "https://cdn.example.com/a.mp3", CoreWebView2WebResourceContext.Media, "");
             Assert.Equal(200, full.StatusCode);
             Assert.Equal(bytes, Bytes(full));
@@ -177,10 +166,10 @@ namespace FenroRen.Tests
         [Fact]
         public async Task VideoPackEntryMatchesItsVimeoUrlAndRangedRequestReturnsAskedBytes()
         {
-            string id = NewId();
+            string id = PackageFiles.NewId("media");
             byte[] one = Enumerable.Range(0, 300).Select(i => (byte)i).ToArray(), two = Enumerable.Range(0, 500).Select(i => (byte)(i * 7)).ToArray();
             VideoPackFiles.Write(Path.Combine(AppPaths.OfflineVideos, id + ".ppvpack"), id, ("123456789", "videos/lesson1.mp4", one), ("987654321", "videos/lesson2.mp4", two));
-            var svc = new PackageService(TempDir());
+            var svc = new PackageService(PackageFiles.TempDir());
 
             PackageService.OfflineMediaMaps maps = svc.BuildOfflineMediaMaps(id);
             string local = "https://cymezo-offline-video.local/" + id + "/videos/lesson2.mp4";
@@ -189,26 +178,26 @@ namespace FenroRen.Tests
             Assert.Equal("", svc.MatchOfflineVideoUrl(maps, "https://vimeo.com/555555555"));
             Assert.Equal("", svc.MatchOfflineVideoUrl(svc.BuildOfflineAudioOnlyMaps(id), "https://vimeo.com/987654321"));
 
-            CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, TempDir(), null);
+            CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, PackageFiles.TempDir(), null);
             CoreWebView2WebResourceResponse part = svc.CreateOfflineMediaWebResourceResponse(env, new PackageService.OfflineMediaMaps(), local, CoreWebView2WebResourceContext.Media, "bytes=100-149");
             Assert.Equal(206, part.StatusCode);
             Assert.Equal(two.Skip(100).Take(50).ToArray(), Bytes(part));
             Assert.Contains("Content-Range: bytes 100-149/500", part.Headers);
             Assert.Equal(two, Bytes(svc.CreateOfflineMediaWebResourceResponse(env, maps, local, CoreWebView2WebResourceContext.Media, "")));
 
-            JsonElement status = Json(svc.OfflineVideoStatusForOnlineBook(Json(new { bookId = id, offlineVideoPack = new { path = "packs/x.ppvpack", packId = id } })));
+            JsonElement status = PackageFiles.Json(svc.OfflineVideoStatusForOnlineBook(PackageFiles.Json(new { bookId = id, offlineVideoPack = new { path = "packs/x.ppvpack", packId = id } })));
             Assert.True(status.GetProperty("downloaded").GetBoolean());
             Assert.Equal(2, status.GetProperty("videoCount").GetInt32());
-            Assert.False(Json(svc.OfflineVideoStatusForOnlineBook(Json(new { bookId = NewId() }))).GetProperty("downloaded").GetBoolean());
+            Assert.False(PackageFiles.Json(svc.OfflineVideoStatusForOnlineBook(PackageFiles.Json(new { bookId = PackageFiles.NewId("media") }))).GetProperty("downloaded").GetBoolean());
         }
 
         [Fact]
         public void PlayerPageIsWrittenForPackVideo()
         {
-            string id = NewId();
+            string id = PackageFiles.NewId("media");
             byte[] video = Enumerable.Range(0, 256).Select(i => (byte)(255 - i)).ToArray();
             VideoPackFiles.Write(Path.Combine(AppPaths.OfflineVideos, id + ".ppvpack"), id, ("246813579", "videos/intro.mp4", video));
-            var svc = new PackageService(TempDir());
+            var svc = new PackageService(PackageFiles.TempDir());
 
             string page = svc.PrepareOfflineVideoRuntimePlayerPage("https://cymezo-offline-video.local/" + id + "/videos/intro.mp4");
             Assert.StartsWith("file:///", page);

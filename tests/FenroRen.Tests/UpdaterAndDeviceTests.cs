@@ -18,17 +18,10 @@ namespace FenroRen.Tests
             return (int)main.Invoke(null, new object[] { args });
         }
 
-        private static string TempDir()
-        {
-            string d = Path.Combine(Path.GetTempPath(), "fenroren-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(d);
-            return d;
-        }
-
         [Fact]
         public void UpdaterAppliesZipBacksUpOldFileAndSkipsItselfAndUnsafePaths()
         {
-            string dir = TempDir(), app = Path.Combine(dir, "app"), backup = Path.Combine(dir, "backup"), zip = Path.Combine(dir, "patch.zip");
+            string dir = PackageFiles.TempDir(), app = Path.Combine(dir, "app"), backup = Path.Combine(dir, "backup"), zip = Path.Combine(dir, "patch.zip");
             Directory.CreateDirectory(app);
             File.WriteAllText(Path.Combine(app, "a.txt"), "old");
             using (ZipArchive z = ZipFile.Open(zip, ZipArchiveMode.Create))
@@ -50,14 +43,14 @@ namespace FenroRen.Tests
         [Fact]
         public void UpdaterFailsWithExitCodeOneWhenPackageIsMissing()
         {
-            string dir = TempDir();
+            string dir = PackageFiles.TempDir();
             Assert.Equal(1, RunUpdater("--app-dir", dir, "--package", Path.Combine(dir, "missing.zip"), "--log", Path.Combine(dir, "log.txt")));
         }
 
         [Fact]
         public void LicenceFileRoundTripsAndOtherEntropyDoesNotUnprotect()
         {
-            string path = Path.Combine(TempDir(), "licence.json");
+            string path = Path.Combine(PackageFiles.TempDir(), "licence.json");
             DeviceSecurity.WriteLicenceJson(path, "{\"targetId\":\"T1\"}");
             Assert.True(DeviceSecurity.IsProtectedLicenceFile(path));
             Assert.DoesNotContain("T1", File.ReadAllText(path));
