@@ -33,6 +33,9 @@ namespace FenroRen.Tests
             File.WriteAllText(Path.Combine(data, "catalog", "catalog.json"), JsonSerializer.Serialize(new { books = new[] { new { bookId = BookId, title = "Student Book", path = "catalog/" + BookId + ".ppbook" } } }));
             File.WriteAllText(Path.Combine(data, "notices.json"), "{\"notices\":[{\"id\":\"n1\",\"title\":\"One\"},{\"id\":\"n2\",\"title\":\"Two\"}]}");
             File.WriteAllText(Path.Combine(data, "updates", "patch.zip"), "not the expected bytes");
+            File.WriteAllText(Path.Combine(data, "updates", "windows.json"), "{\"versionCode\":28376,\"latestVersion\":\"v2.8.376w\",\"updateType\":\"smart\",\"packageUrl\":\"http://127.0.0.1/unused.zip\"}");
+            PackageFiles.MakeGames(Path.Combine(data, "catalog"), BookId, ("g1", "Game", "g1", "g1.exe"));
+            VideoPackFiles.Write(Path.Combine(data, "catalog", BookId + ".ppvpack"), BookId, ("123456789", "videos/v.mp4", new byte[] { 1, 2, 3 }));
 
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -77,6 +80,25 @@ namespace FenroRen.Tests
             Assert.NotEmpty(progress);
             JsonElement listed = ReaderHost.Call("listBooks").GetProperty("result");
             Assert.Contains(listed.EnumerateArray(), b => b.GetProperty("bookId").GetString() == _f.BookId);
+        }
+
+        [Fact]
+        public async Task GamesAndVideoPackDownloadsInstallForTheBook()
+        {
+            var games = JsonSerializer.SerializeToElement(new { path = "catalog/" + _f.BookId + ".ppgames", linkedBookId = _f.BookId, title = "Student Book games" });
+            var book = JsonSerializer.SerializeToElement(new { bookId = _f.BookId, title = "Student Book", offlineVideoPack = new { path = "catalog/" + _f.BookId + ".ppvpack", packId = _f.BookId } });
+
+            Assert.Equal(1, Json(await _f.Online.DownloadGamesAsync(games)).GetProperty("games").GetInt32());
+            Assert.Equal(1, Json(await _f.Online.DownloadVideosAsync(book)).GetProperty("videos").GetInt32());
+            Assert.True(Json(_f.Packages.OfflineVideoStatusForOnlineBook(book)).GetProperty("downloaded").GetBoolean());
+        }
+
+        [Fact]
+        public async Task CheckUpdateSeesTheNewerVersion()
+        {
+            JsonElement update = Json(await _f.Online.CheckUpdateAsync());
+            Assert.True(update.GetProperty("hasUpdate").GetBoolean());
+            Assert.True(update.GetProperty("smartPatch").GetBoolean());
         }
 
         [Fact]
