@@ -2399,7 +2399,7 @@ namespace FenroRen
             catch { }
         }
 
-        private static string FirstNonEmpty(params string[] values)
+        internal static string FirstNonEmpty(params string[] values)
         {
             foreach(var v in values)if(!string.IsNullOrWhiteSpace(v))return v.Trim();
             return "";
@@ -2414,7 +2414,7 @@ namespace FenroRen
                 .Replace("http://old-library.example","https://library.example");
         }
 
-        private static string ResolveUrl(string baseUrl,string raw)
+        internal static string ResolveUrl(string baseUrl,string raw)
         {
             if(string.IsNullOrWhiteSpace(raw))return "";
             raw=raw.Trim();

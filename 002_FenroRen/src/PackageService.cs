@@ -14,6 +14,7 @@ using System.Threading.Tasks;
 using Microsoft.Web.WebView2.Core;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Signers;
+using static FenroRen.OnlineService;
 
 namespace FenroRen
 {
@@ -166,7 +167,7 @@ namespace FenroRen
                     string bookId = Str(item, "bookId");
                     if (bookId == "" || !File.Exists(BookPackagePath(bookId))) continue;
                     if (!all.TryGetValue(bookId, out Dictionary<string, string> fields)) all[bookId] = fields = new Dictionary<string, string> { ["bookId"] = bookId };
-                    string raw = First(Str(item, "coverUrl"), Str(item, "coverPath"), Str(item, "cover"), Str(item, "imageUrl"), Str(item, "imagePath"));
+                    string raw = FirstNonEmpty(Str(item, "coverUrl"), Str(item, "coverPath"), Str(item, "cover"), Str(item, "imageUrl"), Str(item, "imagePath"));
                     foreach (var kv in new[] { ("title", Str(item, "title")), ("coverUrl", ResolveUrl(baseUrl, raw)), ("coverPath", raw) })
                     {
                         if (kv.Item2 == "" || (fields.TryGetValue(kv.Item1, out string old) && old == kv.Item2)) continue;
@@ -200,7 +201,7 @@ namespace FenroRen
             ExtractCover(dest, m, bookId);
             ClearPreparedBookRuntimeSession(bookId);
             RuntimeSafety.LogEvent("BookInstalled", "bookId=" + bookId + " downloaded=" + move);
-            return new { ok = true, bookId, title = First(m.BookTitle, bookId), entitlementId = m.EntitlementId ?? "" };
+            return new { ok = true, bookId, title = FirstNonEmpty(m.BookTitle, bookId), entitlementId = m.EntitlementId ?? "" };
         }
 
         public object ImportGames(string file) { return InstallGames(file, "", false); }
@@ -215,11 +216,11 @@ namespace FenroRen
             GameManifest m;
             try { m = ReadGamesPackage(file); }
             catch (InvalidDataException ex) { return Refuse("ImportGames", file, ex.Message); }
-            bookId = First(bookId, m.BookId);
+            bookId = FirstNonEmpty(bookId, m.BookId);
             if (bookId == "") return Refuse("ImportGames", file, "The games package has no book id.");
             Install(file, GamesPackagePath(bookId), move);
             RuntimeSafety.LogEvent("GamesInstalled", "bookId=" + bookId + " games=" + m.Games.Count);
-            return new { ok = true, bookId, title = First(m.BookTitle, bookId), games = m.Games.Count };
+            return new { ok = true, bookId, title = FirstNonEmpty(m.BookTitle, bookId), games = m.Games.Count };
         }
 
         /// <summary>
@@ -301,7 +302,7 @@ namespace FenroRen
             string file = GamesPackagePath(bookId);
             if (bookId == "" || !File.Exists(file)) return new { ok = true, bookId, games = new List<object>() };
             GameManifest m = ReadGamesPackage(file);
-            return new { ok = true, bookId, games = m.Games.Where(g => g != null).Select(g => (object)new { id = GameId(g), gameId = GameId(g), title = First(g.Title, GameId(g)) }).ToList() };
+            return new { ok = true, bookId, games = m.Games.Where(g => g != null).Select(g => (object)new { id = GameId(g), gameId = GameId(g), title = FirstNonEmpty(g.Title, GameId(g)) }).ToList() };
         }
 
         /// <summary>
@@ -394,7 +395,7 @@ namespace FenroRen
         {
             entitlementId = (entitlementId ?? "").Trim();
             string bookId = InstalledBooks().Where(b => SameId(b.TargetId, entitlementId)).Select(b => b.BookId).FirstOrDefault() ?? entitlementId;
-            return SaveResult(StoreLicence(entitlementId, bookId, First(title, entitlementId), licenceCode, expiresAt, "schoolCode", schoolCode));
+            return SaveResult(StoreLicence(entitlementId, bookId, FirstNonEmpty(title, entitlementId), licenceCode, expiresAt, "schoolCode", schoolCode));
         }
 
         private static object SaveResult((bool Ok, string Reason, string ExpiresAt) r)
@@ -429,13 +430,13 @@ namespace FenroRen
             string targetId = (t?.TargetId ?? "").Trim();
             // A target that never held a licence has nothing to remove, so it stays notActivated.
             if (targetId == "" || (!File.Exists(LicenceFile(targetId)) && !TryReadRestriction(targetId, out _, out _))) return false;
-            return Restrict(targetId, First(reason, "revoked"), "");
+            return Restrict(targetId, FirstNonEmpty(reason, "revoked"), "");
         }
 
         public bool ApplyServerRestrictionForTarget(string targetId, string bookId, string state)
         {
-            string id = First(targetId, LicenceTargetForBook(bookId).TargetId);
-            return id != "" && Restrict(id, First(state, "revoked"), "");
+            string id = FirstNonEmpty(targetId, LicenceTargetForBook(bookId).TargetId);
+            return id != "" && Restrict(id, FirstNonEmpty(state, "revoked"), "");
         }
 
         /// <summary>
@@ -616,7 +617,7 @@ namespace FenroRen
                 if (!File.Exists(file)) return false;
                 using (JsonDocument doc = JsonDocument.Parse(File.ReadAllText(file)))
                 {
-                    reason = First(Str(doc.RootElement, "reason"), "revoked");
+                    reason = FirstNonEmpty(Str(doc.RootElement, "reason"), "revoked");
                     expiresAt = Str(doc.RootElement, "expiresAt");
                 }
             }
@@ -650,12 +651,12 @@ namespace FenroRen
             return new BookInfo
             {
                 BookId = bookId,
-                Title = First(Meta("title"), m.BookTitle, bookId),
-                EntitlementId = First(m.EntitlementId, Meta("entitlementId")),
-                SubjectTitle = First(m.SubjectTitle, Meta("subjectTitle")),
-                SubjectId = First(m.SubjectId, Meta("subjectId")),
-                BookType = First(m.BookType, Meta("bookType")),
-                CoverUrl = First(Meta("coverUrl"), First(new[] { m.CoverUrl, m.CoverPath, m.Cover, m.ImageUrl, m.ImagePath }.Where(IsHttp).ToArray()))
+                Title = FirstNonEmpty(Meta("title"), m.BookTitle, bookId),
+                EntitlementId = FirstNonEmpty(m.EntitlementId, Meta("entitlementId")),
+                SubjectTitle = FirstNonEmpty(m.SubjectTitle, Meta("subjectTitle")),
+                SubjectId = FirstNonEmpty(m.SubjectId, Meta("subjectId")),
+                BookType = FirstNonEmpty(m.BookType, Meta("bookType")),
+                CoverUrl = FirstNonEmpty(Meta("coverUrl"), FirstNonEmpty(new[] { m.CoverUrl, m.CoverPath, m.Cover, m.ImageUrl, m.ImagePath }.Where(IsHttp).ToArray()))
             };
         }
 
@@ -741,7 +742,7 @@ namespace FenroRen
         /// </summary>
         private static void ExtractCover(string file, BookManifest m, string bookId)
         {
-            string name = First(new[] { m.CoverPath, m.Cover, m.ImagePath, m.CoverUrl, m.ImageUrl }.Where(c => !string.IsNullOrWhiteSpace(c) && !IsHttp(c)).ToArray()).Replace('\\', '/').TrimStart('/');
+            string name = FirstNonEmpty(new[] { m.CoverPath, m.Cover, m.ImagePath, m.CoverUrl, m.ImageUrl }.Where(c => !string.IsNullOrWhiteSpace(c) && !IsHttp(c)).ToArray()).Replace('\\', '/').TrimStart('/');
             if (name == "") return;
             try
             {
@@ -797,23 +798,11 @@ namespace FenroRen
             return true;
         }
 
-        private static string GameId(GameItem g) { return First(g.GameId, g.Id); }
+        private static string GameId(GameItem g) { return FirstNonEmpty(g.GameId, g.Id); }
 
         private static bool SameId(string a, string b) { return !string.IsNullOrWhiteSpace(a) && string.Equals(a.Trim(), (b ?? "").Trim(), StringComparison.OrdinalIgnoreCase); }
 
         private static bool IsHttp(string s) { return s != null && (s.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || s.StartsWith("https://", StringComparison.OrdinalIgnoreCase)); }
-
-        private static string ResolveUrl(string baseUrl, string raw)
-        {
-            if (raw == "" || IsHttp(raw) || string.IsNullOrWhiteSpace(baseUrl)) return raw;
-            return baseUrl.Trim().TrimEnd('/') + "/" + raw.TrimStart('/');
-        }
-
-        private static string First(params string[] values)
-        {
-            foreach (string v in values) if (!string.IsNullOrWhiteSpace(v)) return v.Trim();
-            return "";
-        }
 
         private static string Str(JsonElement e, string name)
         {
