@@ -51,8 +51,8 @@ namespace FenroRen
                     return manifest;
                 }
             }
-            catch (InvalidDataException) { throw; }
-            catch (Exception ex) when (ex is IOException || ex is JsonException || ex is UnauthorizedAccessException) { throw new InvalidDataException("The file is not a valid book package.", ex); }
+            catch (InvalidDataException ex) when (ex.TargetSite?.DeclaringType == typeof(PackageService)) { throw; }
+            catch (Exception ex) when (ex is InvalidDataException || ex is IOException || ex is JsonException || ex is UnauthorizedAccessException) { throw new InvalidDataException("The file is not a valid book package.", ex); }
         }
 
         private static readonly object LicenceLock = new object();
@@ -542,6 +542,7 @@ namespace FenroRen
                 {
                     try
                     {
+                        if (DeviceSecurity.CloneDetected) DeviceSecurity.RebindAfterSuccessfulActivation();
                         DeviceSecurity.WriteLicenceJson(LicenceFile(targetId), json);
                         DeleteFile(RestrictionFile(targetId));
                     }
@@ -726,8 +727,8 @@ namespace FenroRen
                     return m;
                 }
             }
-            catch (InvalidDataException) { throw; }
-            catch (Exception ex) when (ex is IOException || ex is JsonException || ex is UnauthorizedAccessException) { throw new InvalidDataException("The file is not a valid games package.", ex); }
+            catch (InvalidDataException ex) when (ex.TargetSite?.DeclaringType == typeof(PackageService)) { throw; }
+            catch (Exception ex) when (ex is InvalidDataException || ex is IOException || ex is JsonException || ex is UnauthorizedAccessException) { throw new InvalidDataException("The file is not a valid games package.", ex); }
         }
 
         private static bool TryCountPackVideos(string file, string packId, out int count)

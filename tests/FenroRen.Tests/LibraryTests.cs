@@ -34,8 +34,12 @@ namespace FenroRen.Tests
         }
 
         [Fact]
-        public void BookWhosePayloadHashDoesNotMatchIsRefused()
+        public void FileThatIsNoZipOrBookWhosePayloadHashDoesNotMatchIsRefused()
         {
+            string notZip = Path.Combine(_dir, "notes.ppbook");
+            File.WriteAllText(notZip, "not a zip");
+            Assert.Equal("The file is not a valid book package.", PackageFiles.Json(_packages.ImportBook(notZip)).GetProperty("message").GetString());
+
             string id = PackageFiles.NewId("book");
             string file = PackageFiles.MakeBook(_dir, id, "Tampered", "", Pages());
             using (ZipArchive zip = ZipFile.Open(file, ZipArchiveMode.Update))
@@ -45,7 +49,7 @@ namespace FenroRen.Tests
             }
             JsonElement result = PackageFiles.Json(_packages.ImportBook(file));
             Assert.False(result.GetProperty("ok").GetBoolean());
-            Assert.False(string.IsNullOrEmpty(result.GetProperty("message").GetString()));
+            Assert.Equal("The book payload does not match its manifest.", result.GetProperty("message").GetString());
             Assert.False(File.Exists(Path.Combine(AppPaths.Books, id + ".ppbook")));
         }
 

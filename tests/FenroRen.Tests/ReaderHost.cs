@@ -33,6 +33,8 @@ namespace FenroRen.Tests
             Form = form;
             Web = (WebView2)typeof(MainForm).GetField("_web", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
             WaitFor(l => l.Contains("navigated") && l.Contains("index.html"), 30);
+            // The startup activation check prunes and deletes licence rows; tests go on once it has posted its result.
+            WaitFor(l => l.Contains("\"name\":\"activation-check\""), 60);
         }
 
         public static T Field<T>(string name)

@@ -53,7 +53,7 @@ namespace FenroRen.Tests
             string path = Path.Combine(PackageFiles.TempDir(), "licence.json");
             DeviceSecurity.WriteLicenceJson(path, "{\"targetId\":\"T1\"}");
             Assert.True(DeviceSecurity.IsProtectedLicenceFile(path));
-            Assert.DoesNotContain("T1", File.ReadAllText(path));
+            Assert.DoesNotContain("\"targetId\"", File.ReadAllText(path));
             Assert.Equal("{\"targetId\":\"T1\"}", DeviceSecurity.ReadLicenceJson(path));
 
             MethodInfo protect = typeof(DeviceSecurity).GetMethod("ProtectMachine", BindingFlags.NonPublic | BindingFlags.Static);

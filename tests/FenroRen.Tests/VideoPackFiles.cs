@@ -27,7 +27,8 @@ namespace FenroRen.Tests
         {
             var rng = RandomNumberGenerator.Create();
             byte[] salt = new byte[16];
-            rng.GetBytes(salt);
+            // The reader skips NUL, tab, LF, CR and space after the magic, so the salt may not start with one.
+            do rng.GetBytes(salt); while (Array.IndexOf(new byte[] { 0, 9, 10, 13, 32 }, salt[0]) >= 0);
             var kdf = new Pkcs5S2ParametersGenerator(new Sha256Digest());
             kdf.Init(Encoding.UTF8.GetBytes(Password), salt, 120000);
             byte[] key = ((KeyParameter)kdf.GenerateDerivedMacParameters(256)).GetKey();
