@@ -822,7 +822,6 @@ namespace FenroRen
         private const string OfflineAudioHost = "https://cymezo-offline-audio.local/";
         private const string OfflineVideoHost = "https://cymezo-offline-video.local/";
         private static readonly Regex AudioUrlPattern = new Regex(@"https?://[^\s""'<>()\\]+?\.(mp3|m4a|wav|ogg)(?:\?[^\s""'<>()\\]*)?(?![\w/.])", RegexOptions.IgnoreCase);
-        private static readonly Regex VimeoUrlPattern = new Regex(@"^https?://(?:player\.vimeo\.com/video/|vimeo\.com/)(\d+)", RegexOptions.IgnoreCase);
         private static readonly Regex RangePattern = new Regex(@"^\s*bytes\s*=\s*(\d*)\s*-\s*(\d*)\s*$", RegexOptions.IgnoreCase);
         private static readonly string[] ScannedPageExtensions = { ".html", ".htm", ".js", ".json", ".css", ".txt" };
 
@@ -1145,8 +1144,8 @@ namespace FenroRen
         {
             if (maps == null || maps.VideoMap.Count == 0 || string.IsNullOrWhiteSpace(url)) return "";
             if (maps.VideoMap.TryGetValue(url.Trim(), out string local)) return local;
-            Match m = VimeoUrlPattern.Match(url.Trim());
-            return m.Success && maps.VideoMap.TryGetValue(m.Groups[1].Value, out local) ? local : "";
+            string id = ProtectedVideoPack2Reader.ExtractVimeoId(url);
+            return id != "" && maps.VideoMap.TryGetValue(id, out local) ? local : "";
         }
 
         /// <summary>

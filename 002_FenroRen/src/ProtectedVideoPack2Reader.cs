@@ -706,7 +706,7 @@ namespace FenroRen
             return string.IsNullOrWhiteSpace(t) ? "file" : t;
         }
 
-        private static string ExtractVimeoId(string s)
+        internal static string ExtractVimeoId(string s)
         {
             if (string.IsNullOrWhiteSpace(s)) return "";
             var m = Regex.Match(s, @"(?:vimeo\.com/(?:video/)?|player\.vimeo\.com/video/)(\d{6,12})", RegexOptions.IgnoreCase);

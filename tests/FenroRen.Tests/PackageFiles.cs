@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 
@@ -35,11 +34,10 @@ namespace FenroRen.Tests
                     foreach (KeyValuePair<string, string> page in pages) Write(zip, page.Key, Encoding.UTF8.GetBytes(page.Value));
                 payload = ms.ToArray();
             }
-            string sha = BitConverter.ToString(SHA256.Create().ComputeHash(payload)).Replace("-", "").ToLowerInvariant();
             string file = Path.Combine(dir, bookId + ".ppbook");
             using (ZipArchive zip = ZipFile.Open(file, ZipArchiveMode.Create))
             {
-                Write(zip, "manifest.json", JsonSerializer.SerializeToUtf8Bytes(new { bookId, bookTitle = title, entitlementId, payloadSha256 = sha }));
+                Write(zip, "manifest.json", JsonSerializer.SerializeToUtf8Bytes(new { bookId, bookTitle = title, entitlementId, payloadSha256 = AppPaths.Sha256(payload) }));
                 Write(zip, "payload.zip", payload);
             }
             return file;

@@ -37,7 +37,7 @@ namespace FenroRen.Tests
             {
                 format = "PPVPACK2",
                 packId,
-                videos = entries.Select(e => new { vimeoId = e.Id, entry = e.Rel, fileName = Path.GetFileName(e.Rel), sha256 = Hex(SHA256.Create().ComputeHash(e.Bytes)) }).ToArray()
+                videos = entries.Select(e => new { vimeoId = e.Id, entry = e.Rel, fileName = Path.GetFileName(e.Rel), sha256 = AppPaths.Sha256(e.Bytes) }).ToArray()
             };
             using (var fs = File.Create(file))
             {
@@ -67,7 +67,5 @@ namespace FenroRen.Tests
             s.Write(new[] { (byte)(cipherLength >> 24), (byte)(cipherLength >> 16), (byte)(cipherLength >> 8), (byte)cipherLength }, 0, 4);
             s.Write(output, 0, cipherLength);
         }
-
-        private static string Hex(byte[] data) { return BitConverter.ToString(data).Replace("-", "").ToLowerInvariant(); }
     }
 }
