@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -9,10 +10,13 @@ namespace ZenriRa
     internal static class Program
     {
         private static string LogFile;
+        // Each file the patch has begun to replace, with its backup (null for a file it added).
+        private static readonly List<string[]> Applied = new List<string[]>();
 
         private static int Main(string[] args)
         {
             string exe = Arg(args, "--exe");
+            Applied.Clear();
 
             try
             {
@@ -79,6 +83,7 @@ namespace ZenriRa
             catch (Exception ex)
             {
                 Log("Smart update failed: " + ex);
+                RestoreBackups();
                 Thread.Sleep(300);
                 TryLaunch(exe);
                 return 1;
@@ -144,10 +149,26 @@ namespace ZenriRa
                 string backupDirPath = Path.GetDirectoryName(backup);
                 if (!Directory.Exists(backupDirPath)) Directory.CreateDirectory(backupDirPath);
                 TryCopyWithRetry(dest, backup, true);
+                Applied.Add(new[] { dest, backup });
             }
+            else Applied.Add(new[] { dest, null });
 
             TryCopyWithRetry(sourceFile, dest, true);
             Log("Updated: " + rel);
+        }
+
+        private static void RestoreBackups()
+        {
+            for (int i = Applied.Count - 1; i >= 0; i--)
+            {
+                try
+                {
+                    if (Applied[i][1] != null) TryCopyWithRetry(Applied[i][1], Applied[i][0], true);
+                    else File.Delete(Applied[i][0]);
+                    Log("Restored: " + Applied[i][0]);
+                }
+                catch (Exception ex) { Log("Restore failed: " + Applied[i][0] + ": " + ex.Message); }
+            }
         }
 
         private static void TryCopyWithRetry(string src, string dst, bool overwrite)

@@ -41,10 +41,24 @@ namespace FenroRen.Tests
         }
 
         [Fact]
-        public void UpdaterFailsWithExitCodeOneWhenPackageIsMissing()
+        public void UpdaterFailsWithExitCodeOneAndPutsBackWhatItHadReplaced()
         {
-            string dir = PackageFiles.TempDir();
+            string dir = PackageFiles.TempDir(), app = Path.Combine(dir, "app"), zip = Path.Combine(dir, "patch.zip");
             Assert.Equal(1, RunUpdater("--app-dir", dir, "--package", Path.Combine(dir, "missing.zip"), "--log", Path.Combine(dir, "log.txt")));
+
+            // "sub" is a file in the app and a folder in the patch, so applying fails after the top-level files.
+            Directory.CreateDirectory(app);
+            File.WriteAllText(Path.Combine(app, "a.txt"), "old");
+            File.WriteAllText(Path.Combine(app, "sub"), "old");
+            using (ZipArchive z = ZipFile.Open(zip, ZipArchiveMode.Create))
+            {
+                foreach (var (name, text) in new[] { ("a.txt", "new"), ("n.txt", "new"), ("sub/c.txt", "new") })
+                    using (var w = new StreamWriter(z.CreateEntry(name).Open())) w.Write(text);
+            }
+
+            Assert.Equal(1, RunUpdater("--app-dir", app, "--package", zip, "--backup-dir", Path.Combine(dir, "backup"), "--log", Path.Combine(dir, "log.txt")));
+            Assert.Equal("old", File.ReadAllText(Path.Combine(app, "a.txt")));
+            Assert.False(File.Exists(Path.Combine(app, "n.txt")));
         }
 
         [Fact]
