@@ -6,6 +6,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -25,9 +26,9 @@ namespace FenroRen
                 foreach (ZipArchiveEntry entry in archive.Entries)
                 {
                     string target = Path.GetFullPath(Path.Combine(destinationDirectory, entry.FullName));
-                    string destFull = Path.GetFullPath(destinationDirectory);
-                    // This is a plain prefix check, so a sibling folder whose name starts with the
-                    // destination name also passes.
+                    string destFull = Path.GetFullPath(destinationDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                    // The prefix ends with a separator, so a sibling folder whose name starts with
+                    // the destination name does not pass.
                     if (!target.StartsWith(destFull, StringComparison.OrdinalIgnoreCase)) continue;
                     // An entry with an empty Name is a directory entry.
                     if (string.IsNullOrEmpty(entry.Name))
@@ -112,8 +113,8 @@ namespace FenroRen
         }
 
         /// <summary>
-        /// Only arguments with whitespace or quotes are wrapped in quotes. Every backslash is
-        /// doubled inside those quotes, even ones not followed by a quote.
+        /// Only arguments with whitespace or quotes are wrapped in quotes. Inside those quotes only
+        /// backslashes before a quote or before the closing quote are doubled.
         /// </summary>
         private static string QuoteCommandLineArgument(string arg)
         {
@@ -121,7 +122,7 @@ namespace FenroRen
             if (arg.Length == 0) return "\"\"";
             bool needsQuotes = arg.Any(char.IsWhiteSpace) || arg.IndexOf('"') >= 0;
             if (!needsQuotes) return arg;
-            return "\"" + arg.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+            return "\"" + Regex.Replace(Regex.Replace(arg, @"(\\*)""", "$1$1\\\""), @"(\\+)$", "$1$1") + "\"";
         }
     }
 

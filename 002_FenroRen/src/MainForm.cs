@@ -115,11 +115,10 @@ namespace FenroRen
             // environment task instead of creating several for the same user-data folder.
             lock (_bookWebView2EnvironmentGate)
             {
-                if (_bookWebView2EnvironmentTask == null)
+                if (_bookWebView2EnvironmentTask == null || _bookWebView2EnvironmentTask.IsFaulted)
                 {
-                    // The task is cached, not the result. A faulted task stays cached until the
-                    // warm-up's catch clears it, so a failure seen only by a book open is returned
-                    // again on later opens.
+                    // The task is cached, not the result. A faulted task is replaced, so a later
+                    // book open retries the creation.
                     _bookWebView2EnvironmentTask = CreateLegacyWebView2EnvironmentAsync("WebView2BookDataWin7");
                     try { RuntimeSafety.LogPerformance("OPEN_ENV_CACHE_CREATE_TASK", "folder=WebView2BookDataWin7"); } catch { }
                 }
@@ -281,8 +280,8 @@ namespace FenroRen
         }
 
         /// <summary>
-        /// Collects every top-level window on the desktop whose title contains "CymeZo Book"
-        /// (optionally also the book id). Despite the name, the process id is not compared.
+        /// Collects every top-level window of this process whose title contains "CymeZo Book"
+        /// (optionally also the book id).
         /// </summary>
         private static IEnumerable<IntPtr> EnumerateCurrentProcessBookWindows(string? bookId = null)
         {
@@ -299,6 +298,8 @@ namespace FenroRen
                         string title = GetWindowTitle(hWnd);
                         if (string.IsNullOrWhiteSpace(title)) return true;
                         if (!title.Contains("CymeZo Book")) return true;
+                        GetWindowThreadProcessId(hWnd, out uint processId);
+                        if (processId != (uint)Process.GetCurrentProcess().Id) return true;
                         // The book id is matched as a case-insensitive substring of the title, so
                         // an id that is a prefix of another id also matches the longer one's
                         // window.
@@ -4010,6 +4011,8 @@ namespace FenroRen
                             {
                                 try
                                 {
+                                    // A video link the first handler already opened is left alone.
+                                    if (ev.Handled) return;
                                     string localAudio = _packages.MatchOfflineAudioUrl(offlineMaps, ev.Uri);
                                     if (!string.IsNullOrWhiteSpace(localAudio))
                                     {
@@ -4037,6 +4040,8 @@ namespace FenroRen
                             {
                                 try
                                 {
+                                    // A video navigation the first handler already opened is left alone.
+                                    if (ev.Cancel) return;
                                     string localAudio = _packages.MatchOfflineAudioUrl(offlineMaps, ev.Uri);
                                     if (!string.IsNullOrWhiteSpace(localAudio) && bookLoaded)
                                     {

@@ -353,14 +353,14 @@ namespace FenroRen
                 bookId = Get(item, "linkedBookId");
                 if (string.IsNullOrWhiteSpace(bookId)) bookId = Get(item, "bookId");
                 if (string.IsNullOrWhiteSpace(bookId)) bookId = Path.GetFileNameWithoutExtension(path);
-                cts = BeginDownload(bookId);
+                cts = BeginDownload("games:" + bookId);
                 string temp = Path.Combine(AppPaths.OnlineDownloads, AppPaths.SafeName(bookId) + ".ppgames");
                 await DownloadFileAsync(url, temp, progress, new { kind = "games", id = bookId, title = Get(item, "title") }, cts.Token);
                 return _packages.ImportGamesForBook(temp, bookId);
             }
             catch (OperationCanceledException) { return new { ok = false, canceled = true, error = "Download canceled." }; }
             catch (Exception ex) { return new { ok = false, error = RuntimeSafety.SafeUserMessage(ex, "The requested operation could not be completed.") }; }
-            finally { if (!string.IsNullOrWhiteSpace(bookId)) EndDownload(bookId, cts); }
+            finally { if (!string.IsNullOrWhiteSpace(bookId)) EndDownload("games:" + bookId, cts); }
         }
 
         public async Task<object> DownloadVideosAsync(JsonElement item, Action<object>? progress = null)
@@ -439,7 +439,7 @@ namespace FenroRen
                 string url = JoinUrl(ReadConfig().BaseUrl, path);
 
                 string temp = Path.Combine(AppPaths.OnlineDownloads, AppPaths.SafeName(bookId) + ".ppextras");
-                cts = BeginDownload(bookId);
+                cts = BeginDownload("extras:" + bookId);
                 progress?.Invoke(MergeProgress(new { kind = "extras", id = bookId, title = "Extra Materials" }, 0, 0, 0, 0, "Downloading Extra Materials..."));
                 await DownloadFileAsync(url, temp, progress, new { kind = "extras", id = bookId, title = "Extra Materials" }, cts.Token);
 
@@ -467,7 +467,7 @@ namespace FenroRen
             }
             catch (OperationCanceledException) { return new { ok = false, canceled = true, error = "Download canceled." }; }
             catch (Exception) { return new { ok = false, error = "Extra Materials could not be downloaded. Please check your internet connection and try again." }; }
-            finally { if (!string.IsNullOrWhiteSpace(bookId)) EndDownload(bookId, cts); }
+            finally { if (!string.IsNullOrWhiteSpace(bookId)) EndDownload("extras:" + bookId, cts); }
         }
 
         public async Task<object> CheckUpdateAsync()

@@ -27,10 +27,13 @@ namespace FenroRen
                         if (proc is null)
                             return new { ok = false, message = "Windows Time sync could not be started." };
 
-                        // The process gets 12 seconds. The outputs are read only after the wait.
+                        // The process gets 12 seconds. The outputs are read while it runs, so a
+                        // hung process cannot keep the read from reaching the kill.
+                        var outputTask = proc.StandardOutput.ReadToEndAsync();
+                        var errorTask = proc.StandardError.ReadToEndAsync();
                         var timedOut = !proc.WaitForExit(12000);
-                        var output = SafeRead(proc.StandardOutput.ReadToEnd());
-                        var error = SafeRead(proc.StandardError.ReadToEnd());
+                        var output = SafeRead(timedOut ? "" : outputTask.Result);
+                        var error = SafeRead(timedOut ? "" : errorTask.Result);
 
                         if (timedOut)
                         {

@@ -88,7 +88,11 @@ namespace FenroRen.Tests
             var games = JsonSerializer.SerializeToElement(new { path = "catalog/" + _f.BookId + ".ppgames", linkedBookId = _f.BookId, title = "Student Book games" });
             var book = JsonSerializer.SerializeToElement(new { bookId = _f.BookId, title = "Student Book", offlineVideoPack = new { path = "catalog/" + _f.BookId + ".ppvpack", packId = _f.BookId } });
 
-            Assert.Equal(1, Json(await _f.Online.DownloadGamesAsync(games)).GetProperty("games").GetInt32());
+            // The games download starts while the book's own download is running; neither cancels the other.
+            Task<object> gamesDuringBook = null;
+            JsonElement bookResult = Json(await _f.Online.DownloadBookAsync(Json(new { bookId = _f.BookId, path = "catalog/" + _f.BookId + ".ppbook" }), p => gamesDuringBook = gamesDuringBook ?? _f.Online.DownloadGamesAsync(games)));
+            Assert.True(bookResult.GetProperty("ok").GetBoolean());
+            Assert.Equal(1, Json(await gamesDuringBook).GetProperty("games").GetInt32());
             Assert.Equal(1, Json(await _f.Online.DownloadVideosAsync(book)).GetProperty("videos").GetInt32());
             Assert.True(Json(_f.Packages.OfflineVideoStatusForOnlineBook(book)).GetProperty("downloaded").GetBoolean());
         }
