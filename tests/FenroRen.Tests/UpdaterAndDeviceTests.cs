@@ -18,17 +18,22 @@ namespace FenroRen.Tests
             return (int)main.Invoke(null, new object[] { args });
         }
 
+        private static void WriteZip(string zip, params (string name, string text)[] entries)
+        {
+            using (ZipArchive z = ZipFile.Open(zip, ZipArchiveMode.Create))
+            {
+                foreach (var (name, text) in entries)
+                    using (var w = new StreamWriter(z.CreateEntry(name).Open())) w.Write(text);
+            }
+        }
+
         [Fact]
         public void UpdaterAppliesZipBacksUpOldFileAndSkipsItselfAndUnsafePaths()
         {
             string dir = PackageFiles.TempDir(), app = Path.Combine(dir, "app"), backup = Path.Combine(dir, "backup"), zip = Path.Combine(dir, "patch.zip");
             Directory.CreateDirectory(app);
             File.WriteAllText(Path.Combine(app, "a.txt"), "old");
-            using (ZipArchive z = ZipFile.Open(zip, ZipArchiveMode.Create))
-            {
-                foreach (var (name, text) in new[] { ("a.txt", "new"), ("ui/b.txt", "b"), ("ZenriRa.exe", "x"), ("../escape.txt", "x") })
-                    using (var w = new StreamWriter(z.CreateEntry(name).Open())) w.Write(text);
-            }
+            WriteZip(zip, ("a.txt", "new"), ("ui/b.txt", "b"), ("ZenriRa.exe", "x"), ("../escape.txt", "x"));
 
             int code = RunUpdater("--app-dir", app, "--package", zip, "--backup-dir", backup, "--log", Path.Combine(dir, "log.txt"));
 
@@ -50,11 +55,7 @@ namespace FenroRen.Tests
             Directory.CreateDirectory(app);
             File.WriteAllText(Path.Combine(app, "a.txt"), "old");
             File.WriteAllText(Path.Combine(app, "sub"), "old");
-            using (ZipArchive z = ZipFile.Open(zip, ZipArchiveMode.Create))
-            {
-                foreach (var (name, text) in new[] { ("a.txt", "new"), ("n.txt", "new"), ("sub/c.txt", "new") })
-                    using (var w = new StreamWriter(z.CreateEntry(name).Open())) w.Write(text);
-            }
+            WriteZip(zip, ("a.txt", "new"), ("n.txt", "new"), ("sub/c.txt", "new"));
 
             Assert.Equal(1, RunUpdater("--app-dir", app, "--package", zip, "--backup-dir", Path.Combine(dir, "backup"), "--log", Path.Combine(dir, "log.txt")));
             Assert.Equal("old", File.ReadAllText(Path.Combine(app, "a.txt")));
