@@ -23,7 +23,7 @@ namespace FenroRen
         //   data    = per video: nonce 12, tag 16, length 4 (BE), AES-GCM encrypted MP4
         // Public-header and binary layouts are tried as fallbacks.
         private const string MagicText = "PPVPACK2";
-        private static readonly byte[] Magic = Encoding.ASCII.GetBytes("PPVPACK2");
+        private static readonly byte[] Magic = Encoding.ASCII.GetBytes(MagicText);
         private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions
         {
             PropertyNameCaseInsensitive = true
@@ -49,7 +49,7 @@ namespace FenroRen
             public byte[] Key = Array.Empty<byte>();
             public long DefaultDataStart;
             public List<Pack2Entry> Entries = new List<Pack2Entry>();
-            public string Signature = "";
+            public string FileStamp = "";
         }
 
         public static bool IsPpVideoPack2(string file)
@@ -169,8 +169,7 @@ namespace FenroRen
                 }
                 catch when (!string.IsNullOrWhiteSpace(entry.Aad))
                 {
-                    try { bytes = string.IsNullOrWhiteSpace(entry.Aad) ? AesGcmDecryptCompat(ctx.Key, entry.Nonce, cipher, entry.Tag) : AesGcmDecryptCompat(ctx.Key, entry.Nonce, cipher, entry.Tag, Encoding.ASCII.GetBytes(entry.Aad)); }
-                    catch when (!string.IsNullOrWhiteSpace(entry.Aad)) { bytes = AesGcmDecryptCompat(ctx.Key, entry.Nonce, cipher, entry.Tag); }
+                    bytes = AesGcmDecryptCompat(ctx.Key, entry.Nonce, cipher, entry.Tag);
                 }
                 if (!string.IsNullOrWhiteSpace(entry.Sha256) && !Hex(Sha256(bytes)).Equals(NormalizeHex(entry.Sha256), StringComparison.OrdinalIgnoreCase)) return false;
                 return true;
@@ -185,12 +184,12 @@ namespace FenroRen
         private static Pack2Context Load(string file, string packId, Func<string> readPrivateKeyPem)
         {
             if (!IsPpVideoPack2(file)) throw new InvalidDataException("Not a PPVPACK2 file.");
-            var sig = Signature(file);
+            var stamp = FileStamp(file);
             var cacheKey = file + "|" + packId;
             lock (CacheLock)
             {
                 Pack2Context cached;
-                if (Cache.TryGetValue(cacheKey, out cached) && cached.Signature == sig) return cached;
+                if (Cache.TryGetValue(cacheKey, out cached) && cached.FileStamp == stamp) return cached;
             }
 
             Pack2Context ctx = TryLoadCymeZoSaltedBinaryLayout(file, packId);
@@ -199,7 +198,7 @@ namespace FenroRen
                 var data = File.ReadAllBytes(file);
                 ctx = TryLoadWithPublicHeader(data, packId, readPrivateKeyPem) ?? TryLoadBinaryLayout(data, packId, readPrivateKeyPem) ?? throw new InvalidDataException("Unsupported PPVPACK2 container layout.");
             }
-            ctx.Signature = sig;
+            ctx.FileStamp = stamp;
             if (ctx.Entries == null || ctx.Entries.Count == 0) ParseEntries(ctx);
             lock (CacheLock)
             {
@@ -402,12 +401,12 @@ namespace FenroRen
                 try
                 {
                     int q = p;
-                    int outerLen = ReadInt32LE(data, q); q += 4;
-                    if (outerLen > 0 && q + 12 + 16 + outerLen <= data.Length)
+                    int cipherLen = ReadInt32LE(data, q); q += 4;
+                    if (cipherLen > 0 && q + 12 + 16 + cipherLen <= data.Length)
                     {
                         var nonce = Slice(data, q, 12); q += 12;
                         var tag = Slice(data, q, 16); q += 16;
-                        var cipher = Slice(data, q, outerLen); q += outerLen;
+                        var cipher = Slice(data, q, cipherLen); q += cipherLen;
                         candidates.Add(Tuple.Create(nonce, tag, cipher, (long)q));
                     }
                 }
@@ -430,15 +429,15 @@ namespace FenroRen
                 try
                 {
                     int q = p;
-                    int keyParamLen = ReadInt32LE(data, q); q += 4;
+                    int nonceLen = ReadInt32LE(data, q); q += 4;
                     int tagLen = ReadInt32LE(data, q); q += 4;
                     int cipherLen = ReadInt32LE(data, q); q += 4;
-                    if (keyParamLen > 0 && keyParamLen <= 32 && tagLen >= 12 && tagLen <= 32 && cipherLen > 0 && q + keyParamLen + tagLen + cipherLen <= data.Length)
+                    if (nonceLen > 0 && nonceLen <= 32 && tagLen >= 12 && tagLen <= 32 && cipherLen > 0 && q + nonceLen + tagLen + cipherLen <= data.Length)
                     {
-                        var salt = Slice(data, q, keyParamLen); q += keyParamLen;
-                        var nonce = Slice(data, q, tagLen); q += tagLen;
+                        var nonce = Slice(data, q, nonceLen); q += nonceLen;
+                        var tag = Slice(data, q, tagLen); q += tagLen;
                         var cipher = Slice(data, q, cipherLen); q += cipherLen;
-                        candidates.Add(Tuple.Create(salt, nonce, cipher, (long)q));
+                        candidates.Add(Tuple.Create(nonce, tag, cipher, (long)q));
                     }
                 }
                 catch { }
@@ -713,7 +712,7 @@ namespace FenroRen
             return m.Success ? m.Groups[1].Value : "";
         }
 
-        private static string Signature(string file)
+        private static string FileStamp(string file)
         {
             try { var fi = new FileInfo(file); return fi.FullName + "|" + fi.Length + "|" + fi.LastWriteTimeUtc.Ticks; }
             catch { return file ?? ""; }
