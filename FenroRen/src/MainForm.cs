@@ -1060,7 +1060,6 @@ namespace FenroRen
             {
                 ClampNextActivationCheckAfterTrustedServerCheck("monitor-read");
             }
-            // monitorInfoStyle:v4-auto-check-normalization
             string nowText = now.ToString("o");
             string lastServerCheckText = TrustedTime.LastMandatoryServerCheckUtc?.ToString("o");
             string lastLiveSyncText = _lastLiveSyncUtc?.ToString("o");
@@ -1110,8 +1109,8 @@ namespace FenroRen
 
             _root = AppDomain.CurrentDomain.BaseDirectory;
             _packages = new PackageService(_root);
-            // Cleanup of previous runtime sessions starts before the services are built, so those
-            // services start from a cleaned state.
+            // Removal of what earlier runtime sessions left starts in the background before the
+            // other services are built; it is not awaited.
             _packages.CleanupRuntimeSessionsBackground();
             _online = new OnlineService(_root, _packages);
             _bridge = new Bridge(this, _packages, _online);
@@ -2058,7 +2057,7 @@ namespace FenroRen
                     catch (Exception ex) { RuntimeSafety.LogException("MainWebView.WebMessageReceived", ex); }
                 };
 
-                // Tiny synchronous JS bridge.
+                // The page half of the message bridge, injected into every document.
                 string bridge = File.ReadAllText(Path.Combine(_root, "ui", "webview2_bridge.js"));
                 await _web.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(bridge);
 
@@ -2151,8 +2150,8 @@ namespace FenroRen
 
         private static void LogStartup(string line)
         {
-            // No-op in packaged release builds. Normal startup diagnostics are
-            // intentionally not written because they expose machine names/paths.
+            // Intentionally a no-op: startup diagnostics are not written because they
+            // expose machine names/paths.
         }
 
 
@@ -2986,17 +2985,17 @@ namespace FenroRen
                     }
                 }
 
-                string restrictionPhase = CurrentLocalRestrictionForMonitor();
+                string restriction = CurrentLocalRestrictionForMonitor();
                 string phase;
                 if (_activationCheckRunning)
                 {
                     phase = "Checking activation...";
                 }
-                else if (!string.IsNullOrWhiteSpace(restrictionPhase) && counts.activeLicenses <= 0)
+                else if (!string.IsNullOrWhiteSpace(restriction) && counts.activeLicenses <= 0)
                 {
-                    phase = "Locked: " + restrictionPhase;
+                    phase = "Locked: " + restriction;
                 }
-                else if (!string.IsNullOrWhiteSpace(restrictionPhase) && counts.activeLicenses > 0)
+                else if (!string.IsNullOrWhiteSpace(restriction) && counts.activeLicenses > 0)
                 {
                     // At least one restricted row exists, but it is isolated.
                     phase = "Monitoring active licenses; restricted licenses: " + counts.restrictedLicenses;
@@ -3731,7 +3730,6 @@ namespace FenroRen
 
                         string indexPath = _packages.IsVirtualBookRuntime(folder) ? _packages.VirtualBookIndexUrl(folder) : Path.Combine(folder, "index.html");
                         bool bookLoaded = false;
-                        bool scriptInjected = false; // once per navigation-completed on index.html
 
                         try
                         {
@@ -3791,7 +3789,7 @@ namespace FenroRen
                             {
                                 if (string.IsNullOrWhiteSpace(requestUri) || !bookLoaded) return false;
 
-                                if (!bookLoaded || !offlineVideoMapsReady) return false;
+                                if (!offlineVideoMapsReady) return false;
                                 string localVideo = requestUri.StartsWith("https://cymezo-offline-video.local/", StringComparison.OrdinalIgnoreCase)
                                     || requestUri.StartsWith("http://cymezo-offline-video.local/", StringComparison.OrdinalIgnoreCase)
                                     ? requestUri
@@ -4067,7 +4065,7 @@ namespace FenroRen
                             };
                         }
 
-                        web.CoreWebView2.NavigationCompleted += async delegate (object a0, CoreWebView2NavigationCompletedEventArgs ev)
+                        web.CoreWebView2.NavigationCompleted += delegate (object sender, CoreWebView2NavigationCompletedEventArgs ev)
                         {
                             try
                             {
@@ -4078,7 +4076,6 @@ namespace FenroRen
                                 if (ev.IsSuccess && src.EndsWith("index.html", StringComparison.OrdinalIgnoreCase))
                                 {
                                     bookLoaded = true;
-                                    scriptInjected = true;
 
                                     // Build the full video map off the book's critical
                                     // path, once, after the book has loaded.
@@ -4128,8 +4125,8 @@ namespace FenroRen
                                             }
                                             catch
                                             {
-                                                // A failed build leaves the map unpublished, so
-                                                // offline video stays disabled for this window.
+                                                // A failed build leaves the map unpublished; the next
+                                                // load of index.html builds it again.
                                                 offlineVideoMapsReady = false;
                                                 offlineVideoMapsBuilding = false;
                                             }
