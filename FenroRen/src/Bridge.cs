@@ -572,8 +572,8 @@ namespace FenroRen
         }
 
         /// <summary>
-        /// Accepts a JSON true or the strings "true" or "True"; anything else, including a lookup
-        /// error, gives false.
+        /// Accepts a JSON true or a string that bool.TryParse reads as true (any letter case);
+        /// anything else, including a lookup error, gives false.
         /// </summary>
         private static bool GetBoolProp(JsonElement args, string name)
         {

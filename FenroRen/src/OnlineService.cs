@@ -148,7 +148,7 @@ namespace FenroRen
             Directory.CreateDirectory(destinationDirectory);
             int count = 0;
             string root = Path.GetFullPath(destinationDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            using var archive = System.IO.Compression.ZipFile.OpenRead(zipPath);
+            using var archive = ZipFile.OpenRead(zipPath);
             foreach (var entry in archive.Entries)
             {
                 string full = (entry.FullName ?? "").Replace('\\', '/').Trim();
@@ -194,13 +194,13 @@ namespace FenroRen
             try { if (!string.IsNullOrWhiteSpace(file) && File.Exists(file)) File.Delete(file); } catch { }
         }
 
-        private static bool JsonTrue(System.Text.Json.JsonElement item, string name)
+        private static bool JsonTrue(JsonElement item, string name)
         {
             try
             {
-                if (item.ValueKind != System.Text.Json.JsonValueKind.Object || !item.TryGetProperty(name, out var v)) return false;
-                if (v.ValueKind == System.Text.Json.JsonValueKind.True) return true;
-                if (v.ValueKind == System.Text.Json.JsonValueKind.String && bool.TryParse(v.GetString(), out var b)) return b;
+                if (item.ValueKind != JsonValueKind.Object || !item.TryGetProperty(name, out var v)) return false;
+                if (v.ValueKind == JsonValueKind.True) return true;
+                if (v.ValueKind == JsonValueKind.String && bool.TryParse(v.GetString(), out var b)) return b;
             }
             catch { }
             return false;
@@ -213,12 +213,12 @@ namespace FenroRen
             return "setup";
         }
 
-        private static bool IsSmartPatchInfo(System.Text.Json.JsonElement info)
+        private static bool IsSmartPatchInfo(JsonElement info)
         {
             return CleanUpdateType(Get(info, "updateType")) == "smartPatch" || JsonTrue(info, "smartPatch");
         }
 
-        private static string GetUpdatePackageUrl(System.Text.Json.JsonElement info)
+        private static string GetUpdatePackageUrl(JsonElement info)
         {
             return FirstNonEmpty(
                 Get(info, "packageUrl"),
@@ -230,7 +230,7 @@ namespace FenroRen
                 Get(info, "url"));
         }
 
-        private static string GetUpdateSha(System.Text.Json.JsonElement info)
+        private static string GetUpdateSha(JsonElement info)
         {
             return FirstNonEmpty(
                 Get(info, "packageSha256"),
@@ -325,7 +325,7 @@ namespace FenroRen
                 try
                 {
                     var statusObj = _packages.Status(bookId);
-                    var statusJson = JsonSerializer.Serialize(statusObj, (JsonSerializerOptions?)null);
+                    var statusJson = JsonSerializer.Serialize(statusObj);
                     if (statusJson.Contains("\"active\":true", StringComparison.OrdinalIgnoreCase))
                     {
                         // Silent verification only. No user prompt/alert is shown.
@@ -512,11 +512,11 @@ namespace FenroRen
                 string sha = GetUpdateSha(info);
                 string channel = FirstNonEmpty(Get(info, "channel"), Get(info, "target"), "windows-webview");
                 string notes = "";
-                if (info.TryGetProperty("releaseNotes", out var nn))
+                if (info.TryGetProperty("releaseNotes", out var releaseNotes))
                 {
-                    notes = nn.ValueKind == JsonValueKind.Array
-                        ? string.Join("\n", nn.EnumerateArray().Select(x => "• " + x.GetString()))
-                        : nn.GetString() ?? "";
+                    notes = releaseNotes.ValueKind == JsonValueKind.Array
+                        ? string.Join("\n", releaseNotes.EnumerateArray().Select(x => "• " + x.GetString()))
+                        : releaseNotes.GetString() ?? "";
                 }
 
                 int localCode = 28375;
@@ -1536,7 +1536,7 @@ namespace FenroRen
                         ok = true,
                         token = root.TryGetProperty("token", out var t) ? t.GetString() : "",
                         pairingCode = root.TryGetProperty("pairingCode", out var c) ? c.GetString() : "------",
-                        expiresInSeconds = root.TryGetProperty("expiresInSeconds", out var ex) && ex.TryGetInt32(out var n) ? n : 900,
+                        expiresInSeconds = root.TryGetProperty("expiresInSeconds", out var expiresIn) && expiresIn.TryGetInt32(out var n) ? n : 900,
                         pollSeconds = cfg.PollSeconds,
                         pairingServerUrl = cfg.ServerUrl,
                         bookId = target.Item1
@@ -2013,7 +2013,6 @@ namespace FenroRen
             }
             catch (OperationCanceledException) { throw; }
             catch when (!ShouldUseParallelDownloader(meta)) { }
-            catch { throw; }
 
             try { File.Delete(tmp); } catch { }
 
@@ -2048,7 +2047,7 @@ namespace FenroRen
                 }
                 cancellationToken.ThrowIfCancellationRequested();
                 Compat.MoveFileOverwrite(tmp, file);
-                if (string.Equals(MetaString(meta, "kind"), "update", StringComparison.OrdinalIgnoreCase)) UpdateLog("UPDATE_FILE_MOVED", "tmp=" + tmp, "file=" + file, "bytes=" + done.ToString());
+                if (isUpdateDownload) UpdateLog("UPDATE_FILE_MOVED", "tmp=" + tmp, "file=" + file, "bytes=" + done.ToString());
                 progress?.Invoke(MergeProgress(meta, done, total > 0 ? total : done, 100, 0, "Download complete. Finalizing..."));
             }
             catch (OperationCanceledException)

@@ -646,9 +646,9 @@ namespace FenroRen
         private static BookInfo Describe(string bookId, Dictionary<string, Dictionary<string, string>> meta)
         {
             BookManifest m = (bookId == "" || AppPaths.SafeName(bookId) != bookId ? null : ReadManifestCached(BookPackagePath(bookId))) ?? new BookManifest();
-            Dictionary<string, string> x = null;
-            if (meta == null || !meta.TryGetValue(bookId, out x) || x == null) x = new Dictionary<string, string>();
-            string Meta(string key) { return x.TryGetValue(key, out string v) ? v : ""; }
+            Dictionary<string, string> fields = null;
+            if (meta == null || !meta.TryGetValue(bookId, out fields) || fields == null) fields = new Dictionary<string, string>();
+            string Meta(string key) { return fields.TryGetValue(key, out string v) ? v : ""; }
             return new BookInfo
             {
                 BookId = bookId,
