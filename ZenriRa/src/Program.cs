@@ -64,8 +64,7 @@ namespace ZenriRa
                 {
                     string rel = MakeRelativePath(extractDir, file).Replace('\\', '/');
                     if (!SafeRelativePath(rel)) continue;
-                    if (string.Equals(rel, "ZenriRa.exe", StringComparison.OrdinalIgnoreCase) ||
-                        rel.StartsWith("ZenriRa.", StringComparison.OrdinalIgnoreCase))
+                    if (rel.StartsWith("ZenriRa.", StringComparison.OrdinalIgnoreCase))
                     {
                         Log("Skipped running updater file: " + rel);
                         continue;
@@ -148,12 +147,12 @@ namespace ZenriRa
                 string backup = Path.Combine(backupDir, rel.Replace('/', Path.DirectorySeparatorChar));
                 string backupDirPath = Path.GetDirectoryName(backup);
                 if (!Directory.Exists(backupDirPath)) Directory.CreateDirectory(backupDirPath);
-                TryCopyWithRetry(dest, backup, true);
+                CopyWithRetry(dest, backup, true);
                 Applied.Add(new[] { dest, backup });
             }
             else Applied.Add(new[] { dest, null });
 
-            TryCopyWithRetry(sourceFile, dest, true);
+            CopyWithRetry(sourceFile, dest, true);
             Log("Updated: " + rel);
         }
 
@@ -163,7 +162,7 @@ namespace ZenriRa
             {
                 try
                 {
-                    if (Applied[i][1] != null) TryCopyWithRetry(Applied[i][1], Applied[i][0], true);
+                    if (Applied[i][1] != null) CopyWithRetry(Applied[i][1], Applied[i][0], true);
                     else File.Delete(Applied[i][0]);
                     Log("Restored: " + Applied[i][0]);
                 }
@@ -171,7 +170,7 @@ namespace ZenriRa
             }
         }
 
-        private static void TryCopyWithRetry(string src, string dst, bool overwrite)
+        private static void CopyWithRetry(string src, string dst, bool overwrite)
         {
             Exception last = null;
             for (int i = 0; i < 20; i++)

@@ -98,8 +98,9 @@ namespace Microsoft.Web.WebView2.Core
         }
 
         /// <summary>
-        /// NavigationStarting, the load check and NavigationCompleted all run later on the UI
-        /// thread, so the caller returns before any of them.
+        /// NavigationStarting, the load check and NavigationCompleted are posted to the UI thread
+        /// once the control has a handle, so the caller returns before any of them; before that
+        /// they run at once.
         /// </summary>
         public void Navigate(string uri)
         {

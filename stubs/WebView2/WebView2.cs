@@ -99,10 +99,6 @@ namespace Microsoft.Web.WebView2.WinForms
                         {
                             json = line.Substring(space + 1);
                         }
-                        else
-                        {
-                            index = 0;
-                        }
                     }
                     if (json.Trim().Length == 0) continue;
                     WebView2 view = null;

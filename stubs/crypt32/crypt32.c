@@ -6,7 +6,7 @@
  * Build: gcc -shared -fPIC -O2 -o libcrypt32stub.so crypt32.c
  *
  * Blob layout: "CZP1"(4) | salt(16, /dev/urandom) | data XOR keystream | tag(32)
- *   K   = SHA-256(len|machine-id | len|entropy)
+ *   K   = SHA-256("crypt32stub-v1" | len|machine-id | len|entropy), len = be32
  *   Ke  = HMAC(K, "enc"|salt), Km = HMAC(K, "mac"|salt)
  *   keystream block i = HMAC(Ke, be32(i)),  tag = HMAC(Km, magic|salt|ciphertext)
  * Machine id: /etc/machine-id, else /var/lib/dbus/machine-id (whitespace trimmed).
@@ -187,7 +187,7 @@ EXPORT int CryptProtectData(DATA_BLOB *pDataIn, const uint16_t *szDataDescr,
 EXPORT int CryptUnprotectData(DATA_BLOB *pDataIn, uint16_t **ppszDataDescr,
                               DATA_BLOB *pOptionalEntropy, void *pvReserved,
                               void *pPromptStruct, int dwFlags, DATA_BLOB *pDataOut) {
-    uint8_t ke[32], km[32], tag[32], diff = 0, *out;
+    uint8_t ke[32], km[32], tag[TAG], diff = 0, *out;
     size_t n;
     int i;
     (void)pvReserved; (void)pPromptStruct; (void)dwFlags;

@@ -15,7 +15,7 @@ using Xunit;
 namespace FenroRen.Tests
 {
     /// <summary>
-    /// Book runtime, offline audio and offline video through PackageService (issue 6). Each test uses
+    /// Book runtime, offline audio and offline video through PackageService. Each test uses
     /// its own book id, since all tests share the real AppPaths.
     /// </summary>
     public class MediaTests
